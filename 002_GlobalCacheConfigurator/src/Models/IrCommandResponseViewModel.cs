@@ -1,0 +1,23 @@
+namespace GlobalCacheConfigurator.Models
+{
+    public class IrCommandResponseViewModel
+    {
+        private readonly bool _success;
+
+		/// <summary>
+		/// The parameterless form leaves success false, so Status reads Fail and FunctionEvent is
+		/// null.
+		/// </summary>
+		public IrCommandResponseViewModel() { }
+
+		public IrCommandResponseViewModel(FunctionEvent functionEvent, bool b)
+        {
+            _success = b;
+            FunctionEvent = functionEvent;
+        }
+
+        public FunctionEvent FunctionEvent { get; }
+
+        public string Status => !_success ? "Fail" : "Success";
+    }
+}
