@@ -88,7 +88,7 @@ namespace Sellevan.Selvilin.SonosChime
 
             _customAudio = new CustomAudioClient(
                 baseUrl: "https://audio.vendor.example/",
-                apiKey: "YOUR_CUSTOM_AUDIO_API_KEY",
+                functionKey: "YOUR_CUSTOM_AUDIO_API_KEY",
                 log: Log);
 
             // Starts at the stored volume, so a restart keeps the last level set.
@@ -125,7 +125,7 @@ namespace Sellevan.Selvilin.SonosChime
                 log: _log.ForContext("ProductWrapper"),
                 productId: ProductId,
                 instanceId: InstanceId,
-                cws: _cws);
+                cwsController: _cws);
 
             // These run on their own threads so the constructor does not wait on the network.
             Task.Run(() => Safely("deploy the setup app", ChimeAppDeployer.Deploy));
@@ -674,7 +674,7 @@ namespace Sellevan.Selvilin.SonosChime
         public async Task<CustomAudioResult<IList<CustomAudio>>> DeleteCustomAudioAsync(int slot, string id)
         {
             // A generated chime is deleted by its phrase, not by its "say:" id
-            var phrase = ChimeSource.KindOf(id) == ChimeSourceKind.Spoken
+            var phrase = ChimeSource.KindOf(id) == ChimeSourceKind.Speech
                 ? id.Substring("say:".Length)
                 : null;
 

@@ -3,7 +3,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Sellevan.Logging.Abstractions;
-using Sellevan.Core.Extensions;
 using System.Net;
 using System.Net.Sockets;
 using System.Collections.Generic;

@@ -1,9 +1,7 @@
 using System;
 using Crestron.SimplSharp;
 using Crestron.SimplSharp.CrestronIO;
-using Crestron.SimplSharp.CrestronSockets;
 using Sellevan.Selvilin.SonosChime.Cws;
-using Sellevan.Core.Data;
 using Sellevan.Core.Data.Sqlite.Mono;
 using Sellevan.Core.Utils;
 using Sellevan.Licencing.Common.Models;

@@ -1,4 +1,3 @@
-using Crestron.DeviceDrivers.API;
 using Crestron.RAD.Common.Enums;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.DeviceTypes.RADAVReceiver;

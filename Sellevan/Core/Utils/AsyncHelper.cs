@@ -1,0 +1,22 @@
+using System;
+using System.Threading.Tasks;
+
+namespace Sellevan.Core.Utils
+{
+    /// <summary>
+    /// Runs an async call to completion from synchronous code. The call runs on the thread pool, so
+    /// a caller holding a synchronization context cannot deadlock it.
+    /// </summary>
+    public static class AsyncHelper
+    {
+        public static void RunSync(Func<Task> func)
+        {
+            Task.Run(func).GetAwaiter().GetResult();
+        }
+
+        public static T RunSync<T>(Func<Task<T>> func)
+        {
+            return Task.Run(func).GetAwaiter().GetResult();
+        }
+    }
+}

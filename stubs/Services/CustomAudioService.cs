@@ -1,0 +1,12 @@
+// PLACEHOLDER (issue 2)
+using System.Net;
+
+namespace Services
+{
+    public class CustomAudioService : HttpService
+    {
+        public CustomAudioService(int port, string dataDirectory) : base(port) { }
+
+        protected override void Handle(HttpListenerContext context) { Reply(context, 404, "{}"); }
+    }
+}

@@ -1,0 +1,10 @@
+// PLACEHOLDER (issue 2)
+using System.Net;
+
+namespace Services
+{
+    public partial class IrDatabaseService
+    {
+        private partial bool HandleKeyService(HttpListenerContext context) { return false; }
+    }
+}
