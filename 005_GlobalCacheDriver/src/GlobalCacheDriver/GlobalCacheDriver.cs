@@ -20,7 +20,7 @@ namespace GlobalCacheDriver
     public class GlobalCacheDriver : ABasicAVReceiver, ICloudConnected, ISerial, IDisposable, INavigation, IDeviceCapability
     {
         public string ProductId = XorStringDecoder.DecodeBase64Xor("iyOx6P8PhpyALLrp9gyImIQosOrhEg==");
-        private GlobalCacheProtocolAvr historyLog_r;
+        private GlobalCacheProtocolAvr historyLog_r = new GlobalCacheProtocolAvr();
 
         private ILog historyLog;
         public string _instanceId;
