@@ -62,7 +62,7 @@ namespace Sellevan.GlobalCache.AuthApiClient
 
         private async Task<ApiKeyResponse> GetKeyFromServer()
         {
-            const string url = Uri + "/key";
+            var url = (Environment.GetEnvironmentVariable("SELLEVAN_IRDB_URL") ?? Uri) + "/key";
             var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Add("X-SELLEVAN-Authorization", "<auth-token>");
 
@@ -78,7 +78,7 @@ namespace Sellevan.GlobalCache.AuthApiClient
 
         private async Task<ApiConnectionDetailResponse> GetConnectionServer()
         {
-            const string url = Uri + "/connection";
+            var url = (Environment.GetEnvironmentVariable("SELLEVAN_IRDB_URL") ?? Uri) + "/connection";
             var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Add("X-SELLEVAN-Authorization", "<auth-token>");
 
