@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using Services;
 using Xunit;
 
@@ -18,7 +19,7 @@ namespace Tests
     {
         public GlobalCacheUnitFixture()
         {
-            Unit = new GlobalCacheUnit(80, 4998);
+            Unit = new GlobalCacheUnit(80, 4998, Path.Combine(AppContext.BaseDirectory, "Data"));
         }
 
         public GlobalCacheUnit Unit { get; }

@@ -39,9 +39,22 @@ namespace Sellevan.GlobalCache.RestApi
             
         }
 
-        public async Task GetHost()
+        public async Task<Host> GetHost()
         {
+            const string endpoint = "/api/host";
 
+            var response = await SendGetRequest(endpoint);
+
+            if (!response.IsSuccessStatusCode)
+            {
+                return null;
+            }
+
+            var stringContent = await response.Content.ReadAsStringAsync();
+
+            var result = JsonConvert.DeserializeObject<Host>(stringContent);
+
+            return result;
         }
 
         /// <summary>

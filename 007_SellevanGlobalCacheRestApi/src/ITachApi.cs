@@ -87,6 +87,7 @@ namespace Sellevan.GlobalCache.RestApi
                 }
             }
 
+            s.Close();
             return devicesInfo;
         }
 
@@ -228,11 +229,6 @@ namespace Sellevan.GlobalCache.RestApi
             {
                 _log.Event(LogEventLevel.Warning, "SendCommand > Tcp connection is not active");
                 return null;
-            }
-
-            if (!string.IsNullOrEmpty(payload))
-            {
-                payload = "," + payload;
             }
 
             var b = System.Text.Encoding.ASCII.GetBytes($"{payload}" + Convert.ToChar(13));

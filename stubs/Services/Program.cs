@@ -14,7 +14,7 @@ namespace Services
             using (var customAudio = new CustomAudioService(7072, data))
             using (var irDatabase = new IrDatabaseService(7073, data))
             using (var sonos = new SonosService(7074, data))
-            using (var unit = new GlobalCacheUnit(80, 4998))
+            using (var unit = new GlobalCacheUnit(80, 4998, data))
             {
                 Console.WriteLine("Chime catalogue      " + catalogue.BaseUrl);
                 Console.WriteLine("Custom audio         " + customAudio.BaseUrl);
