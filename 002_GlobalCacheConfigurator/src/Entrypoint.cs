@@ -1591,7 +1591,7 @@ namespace GlobalCacheConfigurator
 
             try
             {
-                var itachDevices2 = ITachDiscovery.DiscoverSocket(null, 10f);
+                var itachDevices2 = ITachDiscovery.DiscoverSocket(_ipAddressDiscovery, 10f);
 
                 if (itachDevices2 != null)
                 {
@@ -2549,7 +2549,7 @@ namespace GlobalCacheConfigurator
         /// <returns>if the Command has been run</returns>
         public bool AttemptCommand(string command)
         {
-            var commandset = _commands.GetEventsForCommand(command).Cast<SystemFunction>();
+            var commandset = _commands.CommandList.Where(x => x.PossibleMatch(command));
             var systemFunctions = commandset as SystemFunction[] ?? commandset.ToArray();
             if (systemFunctions.Any())
             {
@@ -2562,7 +2562,8 @@ namespace GlobalCacheConfigurator
 
         private void SendSequence(IEnumerable<SystemFunction> commandset)
         {
-           
+            foreach (var systemFunction in commandset)
+                systemFunction.Run(ActiveDevice);
         }
 
         public void RunCommand(string selectName)

@@ -1,6 +1,27 @@
-// PLACEHOLDER (issue 4)
+using System.IO;
+using System.Reflection;
+
 namespace Sellevan.Core.IO
 {
-    public class ManifestResourceLoader { public ManifestResourceLoader(System.Reflection.Assembly a) { } }
-    public static class EmbeddedResources { public static T ConvertJson<T>(System.Reflection.Assembly a, string name) => default(T); }
+    /// <summary>
+    /// Reads resources embedded in an assembly.
+    /// </summary>
+    public class ManifestResourceLoader
+    {
+        private readonly Assembly _assembly;
+
+        public ManifestResourceLoader(Assembly assembly)
+        {
+            _assembly = assembly;
+        }
+
+        /// <summary>
+        /// Throws FileNotFoundException when the assembly has no such resource.
+        /// </summary>
+        public Stream GetResourceStream(string resourceName)
+        {
+            return _assembly.GetManifestResourceStream(resourceName)
+                ?? throw new FileNotFoundException("No embedded resource " + resourceName + " in " + _assembly.GetName().Name);
+        }
+    }
 }
