@@ -11,7 +11,6 @@ using Newtonsoft.Json.Linq;
 using Sellevan.Core.Utils;
 using Sellevan.Crestron.Cws;
 using Sellevan.Selvilin.SonosChime.Cws;
-using Services;
 using Xunit;
 
 namespace Tests
@@ -23,18 +22,11 @@ namespace Tests
     {
         public const string Sony = "Sony%3A%20SELLEVAN";
 
-        private static readonly Lazy<IrDatabaseService> IrDatabase = new Lazy<IrDatabaseService>(() =>
-        {
-            var service = new IrDatabaseService(HttpService.FreePort(), Path.Combine(AppContext.BaseDirectory, "Data"));
-            Environment.SetEnvironmentVariable("SELLEVAN_IRDB_URL", service.BaseUrl.TrimEnd('/'));
-            return service;
-        });
-
         private readonly CwsController _cws;
 
         public ConfiguratorHost(string storageId = null)
         {
-            IrDatabase.Value.ToString();
+            SharedServices.IrDatabase.ToString();
             var instance = "gc" + Guid.NewGuid().ToString("N");
             StorageId = storageId ?? instance;
             _cws = new CwsController(instance, new CrestronConsoleLog());
