@@ -18,7 +18,7 @@ namespace Example
         {
             var log = new CrestronConsoleLog();
             var root = Crestron.SimplSharp.CrestronIO.Directory.GetApplicationRootDirectory();
-            var webFolder = Path.Combine(root, "html", "sellevan");
+            var webFolder = Path.Combine(root, "html");
             var cws = new CwsController("gcconfig", log);
 
             // The calling program's own commands; the configurator adds its SetChannel commands.
@@ -39,7 +39,7 @@ namespace Example
             configurator.ConnectedEvent += (s, e) => Console.WriteLine("ConnectedEvent: online " + e.Online);
             cws.Start();
 
-            var page = new Uri(new Uri(cws.BaseUrlIp), "/sellevan/Components/SELLEVAN.GlobalCacheConfigurator/index.html?apiPath=" + new Uri(cws.BaseUrlIp).AbsolutePath + "&componentInstanceID=1");
+            var page = new Uri(new Uri(cws.BaseUrlIp), "/Components/SELLEVAN.GlobalCacheConfigurator/index.html?apiPath=" + new Uri(cws.BaseUrlIp).AbsolutePath + "&componentInstanceID=1");
             Console.WriteLine("Page:   " + page);
             Console.WriteLine("Routes: " + cws.BaseUrlIp + configurator.ComponentApiName + "/1/");
             Console.WriteLine("Commands: run <command name> | channel <digits> | attempt <name or alias> | stop | info | quit");

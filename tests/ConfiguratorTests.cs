@@ -30,7 +30,7 @@ namespace Tests
             var instance = "gc" + Guid.NewGuid().ToString("N");
             StorageId = storageId ?? instance;
             _cws = new CwsController(instance, new CrestronConsoleLog());
-            var web = Path.Combine(TestEnvironment.Root, "html", "sellevan");
+            var web = Path.Combine(TestEnvironment.Root, "html");
             Entrypoint = new Entrypoint(new CrestronConsoleLog(), _cws, IPAddress.Loopback, new SellevanHttpClient(), StorageId, "1", web, web,
                 Path.Combine(TestEnvironment.Root, "user", "GlobalCacheConfigurator"),
                 new List<GcConfiguratorCommands>
@@ -358,7 +358,7 @@ namespace Tests
         {
             using (var host = new ConfiguratorHost())
             {
-                var page = "sellevan/Components/SELLEVAN.GlobalCacheConfigurator/index.html";
+                var page = "Components/SELLEVAN.GlobalCacheConfigurator/index.html";
                 for (var i = 0; i < 50 && !File.Exists(Path.Combine(TestEnvironment.Root, "html", page)); i++)
                 {
                     await Task.Delay(100);
@@ -367,8 +367,8 @@ namespace Tests
                 var response = await TestEnvironment.Processor.GetAsync(page + "?apiPath=/cws/x/&componentInstanceID=1");
                 Assert.Equal("text/html", response.Content.Headers.ContentType.MediaType);
                 Assert.Contains("SELLEVAN.GlobalCacheConfigurator/", await response.Content.ReadAsStringAsync());
-                Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(TestEnvironment.Root, "html", "sellevan", "Components", "SELLEVAN.GlobalCacheConfigurator", "version.txt")).Trim());
-                Assert.True(File.Exists(Path.Combine(TestEnvironment.Root, "html", "sellevan", "assets", "SELLEVAN.GlobalCacheConfigurator", "icon.svg")));
+                Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(TestEnvironment.Root, "html", "Components", "SELLEVAN.GlobalCacheConfigurator", "version.txt")).Trim());
+                Assert.True(File.Exists(Path.Combine(TestEnvironment.Root, "html", "assets", "SELLEVAN.GlobalCacheConfigurator", "icon.svg")));
             }
         }
     }
