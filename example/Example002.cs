@@ -8,7 +8,7 @@ using GlobalCacheConfigurator;
 using Newtonsoft.Json;
 using Sellevan.Core.Utils;
 using Sellevan.Crestron.Cws;
-using Sellevan.Selvilin.SonosChime.Cws;
+using Sellevan.Logging;
 
 namespace Example
 {
@@ -16,7 +16,7 @@ namespace Example
     {
         public static void Run()
         {
-            var log = new CrestronConsoleLog();
+            var log = LogFactory.GetLogger(null, null, null, new List<(string name, object property)>(), new SinkCondition { Console = true });
             var root = Crestron.SimplSharp.CrestronIO.Directory.GetApplicationRootDirectory();
             var webFolder = Path.Combine(root, "html");
             var cws = new CwsController("gcconfig", log);

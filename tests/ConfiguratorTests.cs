@@ -10,7 +10,6 @@ using GlobalCacheConfigurator;
 using Newtonsoft.Json.Linq;
 using Sellevan.Core.Utils;
 using Sellevan.Crestron.Cws;
-using Sellevan.Selvilin.SonosChime.Cws;
 using Xunit;
 
 namespace Tests
@@ -29,9 +28,9 @@ namespace Tests
             SharedServices.IrDatabase.ToString();
             var instance = "gc" + Guid.NewGuid().ToString("N");
             StorageId = storageId ?? instance;
-            _cws = new CwsController(instance, new CrestronConsoleLog());
+            _cws = new CwsController(instance, CwsControllerTests.Log());
             var web = Path.Combine(TestEnvironment.Root, "html");
-            Entrypoint = new Entrypoint(new CrestronConsoleLog(), _cws, IPAddress.Loopback, new SellevanHttpClient(), StorageId, "1", web, web,
+            Entrypoint = new Entrypoint(CwsControllerTests.Log(), _cws, IPAddress.Loopback, new SellevanHttpClient(), StorageId, "1", web, web,
                 Path.Combine(TestEnvironment.Root, "user", "GlobalCacheConfigurator"),
                 new List<GcConfiguratorCommands>
                 {
@@ -369,6 +368,107 @@ namespace Tests
                 Assert.Contains("SELLEVAN.GlobalCacheConfigurator/", await response.Content.ReadAsStringAsync());
                 Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(TestEnvironment.Root, "html", "Components", "SELLEVAN.GlobalCacheConfigurator", "version.txt")).Trim());
                 Assert.True(File.Exists(Path.Combine(TestEnvironment.Root, "html", "assets", "SELLEVAN.GlobalCacheConfigurator", "icon.svg")));
+            }
+        }
+    }
+
+    [Collection(GlobalCacheUnitCollection.Name)]
+    public class ConfiguratorDeviceTests
+    {
+        private readonly GlobalCacheUnitFixture _unit;
+
+        public ConfiguratorDeviceTests(GlobalCacheUnitFixture unit)
+        {
+            _unit = unit;
+            while (_unit.Unit.Received.TryDequeue(out _))
+            {
+            }
+        }
+
+        private async Task<string[]> Received(int count, int tries = 50)
+        {
+            for (var i = 0; i < tries && _unit.Unit.Received.Count < count; i++)
+            {
+                await Task.Delay(100);
+            }
+
+            var lines = new List<string>();
+            while (_unit.Unit.Received.TryDequeue(out var line))
+            {
+                lines.Add(line);
+            }
+
+            return lines.ToArray();
+        }
+
+        [Fact]
+        public async Task Discovery_finds_the_unit_and_it_can_be_made_the_current_device()
+        {
+            using (var host = new ConfiguratorHost())
+            {
+                var online = new List<bool>();
+                host.Entrypoint.ConnectedEvent += (s, e) => online.Add(e.Online);
+
+                var unit = (await host.Get("getdevices")).Single();
+                Assert.Equal("iTachIP2IR", (string)unit["Model"]);
+                Assert.Equal("127.0.0.1", (string)unit["IpAddress"]);
+
+                await host.Post("currentdevice", unit);
+                Assert.Equal("GlobalCache_000C1E067482", (string)(await host.Get("currentdevice"))["DeviceInfo"]["UUID"]);
+                Assert.Equal(new[] { true }, online);
+            }
+        }
+
+        [Fact]
+        public async Task A_unit_set_by_address_plays_tests_commands_and_stops_on_its_port()
+        {
+            using (var host = new ConfiguratorHost())
+            {
+                var devices = new List<DeviceEventArgs>();
+                host.Entrypoint.DeviceEvent += (s, e) => devices.Add(e);
+                Assert.Equal("Device Not Set", (string)await host.Post("currentdevice/port/2"));
+
+                await host.Post("newdevice", new { IpAddress = "127.0.0.1", ConfigURL = "http://127.0.0.1" });
+                Assert.Equal("Port Set", (string)await host.Post("currentdevice/port/2"));
+                Assert.Equal(2, (int)(await host.Get("currentdevice"))["Port"]);
+                Assert.Equal(new short[] { 1, 2 }, devices.Select(d => d.CurrentDevice.Port));
+
+                await host.Post("codeset/" + ConfiguratorHost.Sony + "/" + ConfiguratorHost.Sony + "/TV/" + ConfiguratorHost.Sony);
+                var test = await host.Get("codeset/tests/" + ConfiguratorHost.Sony);
+                Assert.Equal("Sent IR for Single Event POWER ON Repeats: 2", (string)await host.Post("codeset/tests/play/" + test["CommandList"][0]["Events"][0]["Id"] + "/2"));
+                Assert.StartsWith("sendir,1:2,1,40000,2,1,96,24,24,24,48,24,48,24,48,24,24,24,48,24,24,24,48,24,", (await Received(1)).Single());
+
+                var mute = await host.Command("Mute");
+                Assert.Equal("Success", (string)(await host.Post("codeset/commands/" + mute["Id"] + "/" + mute["Events"][0]["Id"] + "/Test"))["Status"]);
+                host.Entrypoint.RunCommand("Power On");
+                Assert.True(host.Entrypoint.AttemptCommand("power toggle"));
+                host.Entrypoint.SetLicence(true);
+                Assert.Equal("Sent IR for Complete Command", (string)await host.Post("codeset/commandplay/" + mute["Id"]));
+                Assert.Equal("Sent IR for Single Event", (string)await host.Post("codeset/commandeventplay/" + mute["Id"] + "/" + mute["Events"][0]["Id"]));
+                var sent = await Received(5);
+                Assert.Equal(5, sent.Length);
+                Assert.Equal(3, sent.Count(l => l == ((string)mute["Events"][0]["data"]["Code1"]).Replace("1:1,", "1:2,")));
+
+                host.Entrypoint.StopSend();
+                Assert.Equal(new[] { "stopir,1:2" }, await Received(1));
+            }
+        }
+
+        [Fact]
+        public async Task SetChannel_sends_each_digit_and_the_after_command()
+        {
+            using (var host = new ConfiguratorHost())
+            {
+                await host.Post("newdevice", new { IpAddress = "127.0.0.1", ConfigURL = "http://127.0.0.1" });
+                var codes = (await host.Post("codeset/C1001/LG/TV/55UN7300")).Select(c => (string)c["Function"]).ToList();
+                Assert.Contains("DIGIT 4", codes);
+                var digits = await host.Commands();
+                string Code(string name) => (string)digits.Single(c => (string)c["Name"] == name)["Events"][0]["data"]["Code1"];
+
+                host.Entrypoint.SetChannel("42");
+                Assert.Equal(new[] { Code("SetChannel: 4"), Code("SetChannel: 2"), Code("SetChannel: After") }.OrderBy(c => c), (await Received(3)).OrderBy(c => c));
+                host.Entrypoint.SetChannel("4a");
+                Assert.Empty(await Received(1, 5));
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Http;
@@ -8,6 +9,8 @@ using Newtonsoft.Json.Linq;
 using Sellevan.Crestron.Cws;
 using Sellevan.Cws;
 using Sellevan.Cws.Interfaces;
+using Sellevan.Logging;
+using Sellevan.Logging.Abstractions;
 using Sellevan.Selvilin.SonosChime.Cws;
 using Xunit;
 
@@ -15,9 +18,14 @@ namespace Tests
 {
     public class CwsControllerTests
     {
+        public static ILog Log()
+        {
+            return LogFactory.GetLogger(null, null, null, new List<(string name, object property)>(), new SinkCondition());
+        }
+
         private static CwsController StartController(string instanceId, params (string route, string answer)[] routes)
         {
-            var controller = new CwsController(instanceId, new CrestronConsoleLog());
+            var controller = new CwsController(instanceId, Log());
             foreach (var (route, answer) in routes)
             {
                 controller.RegisterHandler(route, (request, response) => Answer(response, answer + "|" + request.HttpMethod + "|" + request.match.Groups["Id"].Value + "|" + request.GetContents() + "|" + request.Url));
@@ -79,7 +87,7 @@ namespace Tests
         [Fact]
         public async Task A_throwing_handler_is_answered_with_a_JSend_error()
         {
-            var controller = new CwsController("cws-throw", new CrestronConsoleLog());
+            var controller = new CwsController("cws-throw", Log());
             controller.RegisterHandler("boom", (request, response) => throw new InvalidOperationException("broken"));
             controller.Start();
             try
