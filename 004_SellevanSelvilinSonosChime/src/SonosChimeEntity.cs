@@ -81,13 +81,13 @@ namespace Sellevan.Selvilin.SonosChime
                 log: Log);
 
             _catalogue = new ChimeCatalogue(
-                baseUrl: "https://catalogue.vendor.example/",
+                baseUrl: Environment.GetEnvironmentVariable("SELLEVAN_CATALOGUE_URL") ?? "https://catalogue.vendor.example/",
                 apiKey: "YOUR_CHIME_CATALOGUE_API_KEY",
                 log: Log,
                 resolveCustomAudio: ResolveCustomAudioUrl);
 
             _customAudio = new CustomAudioClient(
-                baseUrl: "https://audio.vendor.example/",
+                baseUrl: Environment.GetEnvironmentVariable("SELLEVAN_AUDIO_URL") ?? "https://audio.vendor.example/",
                 functionKey: "YOUR_CUSTOM_AUDIO_API_KEY",
                 log: Log);
 
