@@ -33,8 +33,10 @@ namespace Tests
         {
             Sonos = new SonosService(HttpService.FreePort(), Path.Combine(AppContext.BaseDirectory, "Data"));
             Environment.SetEnvironmentVariable("SONOS_API_URL", Sonos.BaseUrl.TrimEnd('/'));
-            Environment.SetEnvironmentVariable("SELLEVAN_CATALOGUE_URL", SharedServices.Catalogue.BaseUrl);
-            Environment.SetEnvironmentVariable("SELLEVAN_AUDIO_URL", SharedServices.CustomAudio.BaseUrl);
+
+            // Started here, so SELLEVAN_CATALOGUE_URL and SELLEVAN_AUDIO_URL point at them before a driver starts.
+            Assert.NotNull(SharedServices.Catalogue);
+            Assert.NotNull(SharedServices.CustomAudio);
         }
 
         public SonosService Sonos { get; }
@@ -57,7 +59,7 @@ namespace Tests
         /// <param name="driverId">Letters and digits only, so the instance id is predictable.</param>
         public SonosChimeDriver(string driverId, bool clearSettings = true)
         {
-            if (clearSettings)
+            if (clearSettings && File.Exists(SettingsFile))
             {
                 File.Delete(SettingsFile);
             }
