@@ -77,11 +77,6 @@ namespace Tests
 
         public DriverController Controller { get; }
 
-        public static string ReadSettings()
-        {
-            return File.ReadAllText(SettingsFile);
-        }
-
         /// <summary>
         /// Waits until the property reads the value.
         /// </summary>

@@ -90,7 +90,7 @@ namespace Tests
 
                 var finish = driver.Apply(Action.Finish, "Setup", ("LicenceKey", ""));
                 Assert.Equal("Licensing failed — a valid licence is required. No licence key was entered.", finish.ItemErrors["LicenceKey"]);
-                Assert.DoesNotContain("PERP-1234", SonosChimeDriver.ReadSettings());
+                Assert.Null(new SettingsStore("CHSONOSCHIME").Load().LicenceKey);
             }
         }
 
