@@ -6,6 +6,17 @@ using Xunit;
 
 namespace Tests
 {
+    /// <summary>
+    /// Connect pushes process-wide log properties (e.g. DriverVersion), so the driver's tests run
+    /// apart from the tests that read them.
+    /// </summary>
+    [CollectionDefinition(Name, DisableParallelization = true)]
+    public class DriverConnectCollection
+    {
+        public const string Name = "Driver connect";
+    }
+
+    [Collection(DriverConnectCollection.Name)]
     public class GlobalCacheDriverTests
     {
         private const string Configurator = "/SELLEVAN.GlobalCacheConfigurator/1/";
