@@ -114,6 +114,20 @@ namespace Tests
         }
 
         [Fact]
+        public async Task CommandsSentTogetherEachGetTheirOwnReply()
+        {
+            using (var iTach = new ITachApi(1, 3, SilentLog()))
+            {
+                await iTach.Connect("127.0.0.1");
+
+                var replies = await Task.WhenAll(Enumerable.Range(1, 5).Select(id => iTach.SendCommand("sendir", id + "," + IrCode)));
+
+                Assert.Equal(Enumerable.Range(1, 5).Select(id => "completeir,1:3," + id + "\r"),
+                    replies.Select(reply => Encoding.ASCII.GetString(reply)).OrderBy(reply => reply));
+            }
+        }
+
+        [Fact]
         public async Task SendsNothingWhenNotConnected()
         {
             using (var iTach = new ITachApi(1, 3, SilentLog()))

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Sockets;
 using System.Threading;
@@ -18,6 +19,9 @@ namespace Sellevan.GlobalCache.RestApi.Net
         private static readonly TimeSpan ReadTimeout = TimeSpan.FromSeconds(10);
 
         private readonly bool _noDelay;
+        private readonly SemaphoreSlim _sendLock = new SemaphoreSlim(1, 1);
+        private readonly SemaphoreSlim _readLock = new SemaphoreSlim(1, 1);
+        private readonly List<byte> _received = new List<byte>();
         private TcpClient _client;
         private NetworkStream _stream;
 
@@ -71,6 +75,8 @@ namespace Sellevan.GlobalCache.RestApi.Net
                 return false;
             }
 
+            // Commands may be sent from several tasks at once; each goes out whole.
+            await _sendLock.WaitAsync(cancellationToken);
             try
             {
                 await stream.WriteAsync(bytes, 0, bytes.Length, cancellationToken);
@@ -82,12 +88,18 @@ namespace Sellevan.GlobalCache.RestApi.Net
                 Disconnect();
                 return false;
             }
+            finally
+            {
+                _sendLock.Release();
+            }
         }
 
         /// <summary>
-        /// Reads one reply: up to size bytes, until the last byte read is a carriage return. Returns
-        /// the bytes from offset on, or null when nothing came before the timeout or the session
-        /// ended. ReceivedData gets the same array.
+        /// Reads one reply: the bytes up to and including the next carriage return, at most size of
+        /// them. Replies that arrive together are handed out one per call, in the order they came,
+        /// so commands sent from several tasks each get their own reply. ITachApi always reads from
+        /// offset 0. Returns null when nothing came before the timeout or the session ended.
+        /// ReceivedData gets the same array.
         /// </summary>
         public async Task<byte[]> ReadAsync(int offset, int size)
         {
@@ -97,51 +109,62 @@ namespace Sellevan.GlobalCache.RestApi.Net
                 return null;
             }
 
-            var buffer = new byte[size];
-            var count = offset;
-
-            using (var timeout = new CancellationTokenSource(ReadTimeout))
+            await _readLock.WaitAsync();
+            try
             {
-                try
+                var buffer = new byte[size];
+                using (var timeout = new CancellationTokenSource(ReadTimeout))
                 {
-                    while (count < size && (count == offset || buffer[count - 1] != '\r'))
+                    try
                     {
-                        var read = await stream.ReadAsync(buffer, count, size - count, timeout.Token);
-                        if (read == 0)
+                        while (_received.IndexOf((byte)'\r') < 0 && _received.Count < size)
                         {
-                            // The unit closed the session.
-                            Disconnect();
-                            break;
-                        }
+                            var read = await stream.ReadAsync(buffer, 0, size, timeout.Token);
+                            if (read == 0)
+                            {
+                                // The unit closed the session.
+                                Disconnect();
+                                break;
+                            }
 
-                        count += read;
+                            _received.AddRange(new ArraySegment<byte>(buffer, 0, read));
+                        }
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        ErrorOccurred?.Invoke(this, new TcpTransportErrorEventArgs(new TimeoutException("No reply within " + ReadTimeout.TotalSeconds + " seconds.")));
+                    }
+                    catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
+                    {
+                        ErrorOccurred?.Invoke(this, new TcpTransportErrorEventArgs(ex));
+                        Disconnect();
                     }
                 }
-                catch (OperationCanceledException)
-                {
-                    ErrorOccurred?.Invoke(this, new TcpTransportErrorEventArgs(new TimeoutException("No reply within " + ReadTimeout.TotalSeconds + " seconds.")));
-                }
-                catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
-                {
-                    ErrorOccurred?.Invoke(this, new TcpTransportErrorEventArgs(ex));
-                    Disconnect();
-                }
-            }
 
-            if (count == offset)
+                if (_received.Count == 0)
+                {
+                    return null;
+                }
+
+                var end = _received.IndexOf((byte)'\r');
+                var length = end < 0 ? Math.Min(_received.Count, size) : Math.Min(end + 1, size);
+                var reply = _received.GetRange(0, length).ToArray();
+                _received.RemoveRange(0, length);
+
+                ReceivedData?.Invoke(this, new TcpTransportReceivedDataEventArgs(reply));
+                return reply;
+            }
+            finally
             {
-                return null;
+                _readLock.Release();
             }
-
-            var reply = new ArraySegment<byte>(buffer, offset, count - offset).ToArray();
-            ReceivedData?.Invoke(this, new TcpTransportReceivedDataEventArgs(reply));
-            return reply;
         }
 
         public void Disconnect()
         {
             var client = Interlocked.Exchange(ref _client, null);
             _stream = null;
+            _received.Clear();
             if (client == null)
             {
                 return;
