@@ -9,7 +9,7 @@ namespace Example
     {
         public static void Run()
         {
-            var url = Environment.GetEnvironmentVariable("SELLEVAN_CATALOGUE_URL") ?? "http://127.0.0.1:7071/";
+            var url = Environment.GetEnvironmentVariable("SELLEVAN_CATALOGUE_URL");
             var chimes = new Hardware(url, "example-key").Call<ChimeService>();
 
             var all = chimes.GetAllChimesEndpoint().GetAwaiter().GetResult();

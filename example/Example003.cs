@@ -10,12 +10,6 @@ namespace Example
     {
         public static void Run()
         {
-            // ApiClient reads the address itself; unset, it would ask the live key service.
-            if (Environment.GetEnvironmentVariable("SELLEVAN_IRDB_URL") == null)
-            {
-                Environment.SetEnvironmentVariable("SELLEVAN_IRDB_URL", "http://127.0.0.1:7073");
-            }
-
             var client = new ApiClient(new SellevanHttpClient());
 
             for (var call = 1; call <= 2; call++)

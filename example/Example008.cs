@@ -10,7 +10,7 @@ namespace Example
     {
         public static void Run()
         {
-            var url = Environment.GetEnvironmentVariable("SELLEVAN_AUDIO_URL") ?? "http://127.0.0.1:7072/";
+            var url = Environment.GetEnvironmentVariable("SELLEVAN_AUDIO_URL");
             var client = new CustomAudioClient(url, "example-key", Console.WriteLine);
             // The service keeps each caller's audio apart by these fields; it does not check them.
             var identity = new LicenceIdentity { Sku = "example-sku", LicenceKey = "example-licence-key", Domain = "example.local" };

@@ -7,6 +7,12 @@ namespace Example
     {
         public static int Main(string[] args)
         {
+            // The examples run against stubs/Services unless a setting points elsewhere.
+            UseUnlessSet("SELLEVAN_IRDB_URL", "http://127.0.0.1:7073");
+            UseUnlessSet("SELLEVAN_CATALOGUE_URL", "http://127.0.0.1:7071/");
+            UseUnlessSet("SELLEVAN_AUDIO_URL", "http://127.0.0.1:7072/");
+            UseUnlessSet("SONOS_API_URL", "http://127.0.0.1:7074");
+
             switch (args.Length == 0 ? "" : args[0])
             {
                 case "001": Example001.Run(); return 0;
@@ -19,6 +25,14 @@ namespace Example
                 default:
                     Console.WriteLine("usage: Example 001|002|003|004|005|007|008");
                     return 1;
+            }
+        }
+
+        private static void UseUnlessSet(string variable, string value)
+        {
+            if (Environment.GetEnvironmentVariable(variable) == null)
+            {
+                Environment.SetEnvironmentVariable(variable, value);
             }
         }
     }

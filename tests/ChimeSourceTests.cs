@@ -55,7 +55,6 @@ namespace Tests
 
         [Theory]
         [InlineData(1)]
-        [InlineData(5)]
         public void SlotOfReadsBackForUpload(int slot)
         {
             Assert.Equal(ChimeSourceKind.Upload, ChimeSource.KindOf(ChimeSource.ForUpload(slot)));

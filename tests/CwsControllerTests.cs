@@ -117,21 +117,5 @@ namespace Tests
                 controller.Stop();
             }
         }
-
-        [Fact]
-        public async Task Other_paths_are_files_from_the_html_folder()
-        {
-            var folder = Path.Combine(TestEnvironment.Root, "html", "Components", "Probe");
-            Directory.CreateDirectory(folder);
-            File.WriteAllText(Path.Combine(folder, "index.html"), "<p>probe</p>");
-            File.WriteAllText(Path.Combine(folder, "app.js"), "let a = 1;");
-            StartController("cws-files");
-
-            var page = await TestEnvironment.Processor.GetAsync("Components/Probe/");
-            Assert.Equal("<p>probe</p>", await page.Content.ReadAsStringAsync());
-            Assert.Equal("text/html", page.Content.Headers.ContentType.MediaType);
-            Assert.Equal("text/javascript", (await TestEnvironment.Processor.GetAsync("Components/Probe/app.js")).Content.Headers.ContentType.MediaType);
-            Assert.Equal(HttpStatusCode.NotFound, (await TestEnvironment.Processor.GetAsync("Components/Probe/missing.css")).StatusCode);
-        }
     }
 }

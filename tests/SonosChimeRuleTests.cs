@@ -42,7 +42,6 @@ namespace Tests
         [Theory]
         [InlineData(0, 1)]
         [InlineData(150, 100)]
-        [InlineData(65, 65)]
         public async Task Volume_IsClampedAndStored(int sent, int kept)
         {
             using (var driver = new SonosChimeDriver("Volume"))

@@ -106,41 +106,14 @@ namespace Sellevan.SonosChime.Hardware
         /// </summary>
         public ChimeResult Stop(int presetId)
         {
-            Playing playing;
-
-            lock (_playing)
-            {
-                if (!_playing.TryGetValue(presetId, out playing))
-                {
-                    return ChimeResult.Fail("Chime " + presetId + " is not playing.");
-                }
-
-                _playing.Remove(presetId);
-            }
-
-            playing.Cancel.Cancel();
-
-            foreach (var clip in playing.Clips())
-            {
-                var playerId = clip.Key;
-                var clipId = clip.Value;
-
-                Task.Run(async () =>
-                {
-                    try
-                    {
-                        await _sonos.StopClipAsync(playerId, clipId).ConfigureAwait(false);
-                    }
-                    catch (Exception ex)
-                    {
-                        _log("Could not stop the clip on " + playerId + ": " + ex.GetBaseException().Message);
-                    }
-                });
-            }
-
-            return ChimeResult.Ok();
+            return StopPreset(presetId) == null
+                ? ChimeResult.Fail("Chime " + presetId + " is not playing.")
+                : ChimeResult.Ok();
         }
 
+        /// <summary>
+        /// Waits a few seconds for the stops, so they go out before the Sonos client is torn down.
+        /// </summary>
         public void StopAll()
         {
             List<int> presetIds;
@@ -150,9 +123,41 @@ namespace Sellevan.SonosChime.Hardware
                 presetIds = _playing.Keys.ToList();
             }
 
-            foreach (var presetId in presetIds)
+            var stops = presetIds.Select(StopPreset).Where(stop => stop != null).ToArray();
+            Task.WaitAll(stops, TimeSpan.FromSeconds(5));
+        }
+
+        /// <summary>
+        /// The stops of the preset's clips, or null when it is not playing.
+        /// </summary>
+        private Task StopPreset(int presetId)
+        {
+            Playing playing;
+
+            lock (_playing)
             {
-                Stop(presetId);
+                if (!_playing.TryGetValue(presetId, out playing))
+                {
+                    return null;
+                }
+
+                _playing.Remove(presetId);
+            }
+
+            playing.Cancel.Cancel();
+
+            return Task.WhenAll(playing.Clips().Select(clip => StopClipAsync(clip.Key, clip.Value)));
+        }
+
+        private async Task StopClipAsync(string playerId, string clipId)
+        {
+            try
+            {
+                await _sonos.StopClipAsync(playerId, clipId).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _log("Could not stop the clip on " + playerId + ": " + ex.GetBaseException().Message);
             }
         }
 

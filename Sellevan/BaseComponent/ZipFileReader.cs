@@ -25,7 +25,7 @@ namespace BaseComponent
                     using (var bytes = new MemoryStream())
                     {
                         data.CopyTo(bytes);
-                        entries[entry.FullName.Replace('\\', '/')] = bytes.ToArray();
+                        entries[entry.FullName] = bytes.ToArray();
                     }
                 }
             }

@@ -15,7 +15,7 @@ namespace Sellevan.Selvilin.SonosChime.Startup
         public static ILog Create(string productId, string instanceId)
         {
             // Example: product "CHSONOSCHIME" and instance "00_CHSONOSCHIME" write to
-            // <root>/user/Data/ThirdParty/SELLEVAN/CHSONOSCHIME/Logs/00_CHSONOSCHIME.log.
+            // 00_CHSONOSCHIME.log in BaseLogPathTemplate's folder for CHSONOSCHIME.
             var logFolder = string.Format(CrestronFileHelperClass.BaseLogPathTemplate, productId);
 
             return LogFactory.GetLogger(

@@ -7,7 +7,7 @@ namespace Sellevan.Selvilin.SonosChime.Startup
 {
     /// <summary>
     /// Start-up steps that need the network, which may not be up yet when the processor boots.
-    /// Both wait a few seconds at most.
+    /// Both give up after a bounded number of tries.
     /// </summary>
     public static class NetworkReadiness
     {

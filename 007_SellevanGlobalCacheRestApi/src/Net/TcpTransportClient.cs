@@ -97,7 +97,7 @@ namespace Sellevan.GlobalCache.RestApi.Net
         /// <summary>
         /// Reads one reply: the bytes up to and including the next carriage return, at most size of
         /// them. Replies that arrive together are handed out one per call, in the order they came,
-        /// so commands sent from several tasks each get their own reply. ITachApi always reads from
+        /// so commands sent from several tasks each get one reply. ITachApi always reads from
         /// offset 0. Returns null when nothing came before the timeout or the session ended.
         /// ReceivedData gets the same array.
         /// </summary>

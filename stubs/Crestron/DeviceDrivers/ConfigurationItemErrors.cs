@@ -1,4 +1,4 @@
-// Stand-in for the driver SDK's wizard errors: a message per item id, and one for the whole step.
+// Stand-in for the driver SDK's wizard errors: a message per item id.
 using System.Collections.Generic;
 
 namespace Crestron.DeviceDrivers.SDK.EntityModel
@@ -8,11 +8,8 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public ConfigurationItemErrors(IDictionary<string, string> itemErrors, string stepError)
         {
             ItemErrors = itemErrors;
-            StepError = stepError;
         }
 
         public IDictionary<string, string> ItemErrors { get; private set; }
-
-        public string StepError { get; private set; }
     }
 }

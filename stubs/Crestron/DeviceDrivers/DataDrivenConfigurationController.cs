@@ -16,16 +16,6 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             Finish
         }
 
-        protected DataDrivenConfigurationController(DataDrivenConfigurationControllerArgs args)
-        {
-            EntityId = args.EntityId;
-        }
-
-        /// <summary>
-        /// The entity whose wizard this is.
-        /// </summary>
-        public string EntityId { get; private set; }
-
         public event EventHandler<EntityValueChangedEventArgs> ValuesChanged;
 
         /// <summary>
@@ -58,7 +48,6 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
         public DelegateDataDrivenConfigurationController(
             DataDrivenConfigurationControllerArgs args,
             Func<ApplyConfigurationAction, string, IDictionary<string, DriverEntityValue?>, ConfigurationItemErrors> apply)
-            : base(args)
         {
             _apply = apply;
         }
@@ -74,19 +63,12 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
 
     public class DataDrivenConfigurationControllerArgs
     {
-        private DataDrivenConfigurationControllerArgs(string entityId)
-        {
-            EntityId = entityId;
-        }
-
-        public string EntityId { get; private set; }
-
         public static DataDrivenConfigurationControllerArgs FromResources(
             DriverControllerCreationArgs args,
             DriverImplementationResources resources,
             string entityId)
         {
-            return new DataDrivenConfigurationControllerArgs(entityId);
+            return new DataDrivenConfigurationControllerArgs();
         }
     }
 }

@@ -2,6 +2,7 @@
 // calls an [EntityCommand] method with its parameter, converted and checked against its range.
 using System;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel.Attributes;
 
@@ -55,7 +56,7 @@ namespace Crestron.DeviceDrivers.SDK.EntityModel
             }
             catch (TargetInvocationException ex)
             {
-                throw ex.InnerException;
+                ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
             }
         }
     }

@@ -26,7 +26,7 @@ namespace Crestron.SimplSharp.WebScripting
         }
 
         /// <summary>
-        /// The unescaped path below the server's base path, starting with "/".
+        /// The unescaped path below the server's base path: empty, or starting with "/".
         /// </summary>
         public string PathInfo { get; }
 

@@ -4,7 +4,7 @@ using System;
 
 namespace Crestron.SimplSharp.WebScripting
 {
-    public class HttpCwsServer : IDisposable
+    public class HttpCwsServer
     {
         public HttpCwsServer(string basePath)
         {
@@ -36,11 +36,6 @@ namespace Crestron.SimplSharp.WebScripting
         internal void OnReceivedRequest(HttpCwsContext context)
         {
             ReceivedRequestEvent?.Invoke(this, new HttpCwsRequestEventArgs(context));
-        }
-
-        public void Dispose()
-        {
-            Unregister();
         }
     }
 }

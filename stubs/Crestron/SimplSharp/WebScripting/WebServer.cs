@@ -100,8 +100,8 @@ namespace Crestron.SimplSharp.WebScripting
             }
             catch (Exception e)
             {
+                // The answer may already be under way, so only the log tells of the failure.
                 Console.WriteLine("Web server: " + e.Message);
-                context.Response.StatusCode = 500;
             }
             finally
             {
