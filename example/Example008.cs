@@ -1,7 +1,6 @@
-// Voices, speech and a recording in a slot through part 008's CustomAudioClient (start stubs/Services first).
+// Voices, and the licensed calls of part 008's CustomAudioClient refused (start stubs/Services first).
 using System;
 using System.Linq;
-using System.Net.Http;
 using Sellevan.SonosChime.Hardware;
 
 namespace Example
@@ -12,34 +11,23 @@ namespace Example
         {
             var url = Environment.GetEnvironmentVariable("SELLEVAN_AUDIO_URL");
             var client = new CustomAudioClient(url, "example-key", Console.WriteLine);
-            // The service keeps each caller's audio apart by these fields; it does not check them.
+            // The service serves these calls only for a licence the licence server validated, and
+            // no licence validates here.
             var identity = new LicenceIdentity { Sku = "example-sku", LicenceKey = "example-licence-key", Domain = "example.local" };
 
             var voices = client.GetVoicesAsync().GetAwaiter().GetResult();
             Console.WriteLine("Voices: " + string.Join(", ", voices.Value.Select(voice => voice.Id)));
 
-            var speech = client.SpeakAsync(identity, "Someone is at the front door", voices.Value[0].Id).GetAwaiter().GetResult();
-            Console.WriteLine("Speech " + speech.Value.Id + " (" + speech.Value.Seconds + " s) at " + speech.Value.Url);
+            Show("Speech", client.SpeakAsync(identity, "Someone is at the front door", voices.Value[0].Id).GetAwaiter().GetResult());
+            Show("Upload ticket for slot 1", client.CreateTicketAsync(identity, 1, 800).GetAwaiter().GetResult());
+            Show("Commit to slot 1", client.CommitAsync(identity, 1, "example-upload", "Front door").GetAwaiter().GetResult());
+            Show("List", client.ListAsync(identity).GetAwaiter().GetResult());
+            Show("Delete slot 1", client.DeleteAsync(identity, 1, null).GetAwaiter().GetResult());
+        }
 
-            var recording = new byte[800];
-            var ticket = client.CreateTicketAsync(identity, 1, recording.Length).GetAwaiter().GetResult();
-            Console.WriteLine("Upload ticket " + ticket.Value.UploadId + ": PUT to " + ticket.Value.UploadUrl);
-            using (var http = new HttpClient())
-            {
-                http.PutAsync(ticket.Value.UploadUrl, new ByteArrayContent(recording)).GetAwaiter().GetResult().EnsureSuccessStatusCode();
-            }
-
-            var commit = client.CommitAsync(identity, 1, ticket.Value.UploadId, "Front door").GetAwaiter().GetResult();
-            Console.WriteLine("Committed " + commit.Value.Id + " \"" + commit.Value.DisplayName + "\"");
-
-            var list = client.ListAsync(identity).GetAwaiter().GetResult();
-            Console.WriteLine("Listed: " + string.Join(", ", list.Value.Select(audio => audio.Id + " \"" + audio.DisplayName + "\"")));
-
-            var left = client.DeleteAsync(identity, 1, null).GetAwaiter().GetResult();
-            Console.WriteLine("After deleting slot 1: " + string.Join(", ", left.Value.Select(audio => audio.Id)));
-
-            var refused = client.CreateTicketAsync(identity, 99, recording.Length).GetAwaiter().GetResult();
-            Console.WriteLine("Ticket for slot 99: success " + refused.Success + ", message: " + refused.Message);
+        private static void Show<T>(string call, CustomAudioResult<T> result)
+        {
+            Console.WriteLine(call + ": success " + result.Success + ", message: " + result.Message);
         }
     }
 }

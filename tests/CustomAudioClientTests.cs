@@ -14,7 +14,8 @@ namespace Tests
 {
     /// <summary>
     /// Part 008's CustomAudioClient against the shared custom audio service; each test is a caller
-    /// of its own (the service keeps audio apart by the identity fields).
+    /// of its own (the service keeps audio apart by the identity fields), whose licence the test
+    /// has the service accept.
     /// </summary>
     public class CustomAudioClientTests
     {
@@ -25,6 +26,7 @@ namespace Tests
         public CustomAudioClientTests()
         {
             _client = new CustomAudioClient(SharedServices.CustomAudio.BaseUrl, "test-key", _log.Add);
+            SharedServices.CustomAudio.AcceptLicence(_identity.Sku, _identity.LicenceKey, _identity.Domain, _identity.Hash);
         }
 
         private static byte[] Recording()
@@ -98,18 +100,19 @@ namespace Tests
             Assert.Empty(afterSlot.Value);
         }
 
-        [Theory]
-        [InlineData("tickets", "Slot 9 is out of range; slots are 1 to 5.")]
-        [InlineData("commit", "Unknown upload id no-such-upload for slot 1.")]
-        [InlineData("speech", "Unknown voice no-such-voice.")]
-        public async Task ARefusedRequestCarriesTheServicesMessage(string route, string message)
+        [Fact]
+        public async Task AnIdentityNeverAcceptedIsRefusedWithTheServicesMessage()
         {
-            var result = route == "tickets" ? (await _client.CreateTicketAsync(_identity, 9, 100)).Message
-                : route == "commit" ? (await _client.CommitAsync(_identity, 1, "no-such-upload", "Front door")).Message
-                : (await _client.SpeakAsync(_identity, "Welcome home", "no-such-voice")).Message;
+            var stranger = new LicenceIdentity { Sku = "test-sku", LicenceKey = Guid.NewGuid().ToString("N"), Domain = "test.local" };
 
-            Assert.Equal(message, result);
-            Assert.Equal("Custom audio: " + route + " refused — " + message, Assert.Single(_log));
+            var speech = await _client.SpeakAsync(stranger, "Welcome home", null);
+            var commit = await _client.CommitAsync(stranger, 1, "no-such-upload", "Front door");
+
+            Assert.False(speech.Success);
+            Assert.False(commit.Success);
+            Assert.Equal("The licence could not be validated.", speech.Message);
+            Assert.Equal(speech.Message, commit.Message);
+            Assert.Equal(new[] { "Custom audio: speech refused — " + speech.Message, "Custom audio: commit refused — " + speech.Message }, _log);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 // Replaces the custom audio service: numbered slots of uploaded recordings and speech entries per caller, kept in memory.
+// Like the real service when the licence server validates no licence, it refuses every request that carries a licence
+// identity, unless a test has accepted that identity with AcceptLicence.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -17,6 +19,7 @@ namespace Services
         private readonly Dictionary<string, List<Entry>> _libraries = new Dictionary<string, List<Entry>>();
         private readonly Dictionary<string, Upload> _uploads = new Dictionary<string, Upload>();
         private readonly Dictionary<string, byte[]> _audio = new Dictionary<string, byte[]>();
+        private readonly HashSet<string> _acceptedLicences = new HashSet<string>();
 
         public CustomAudioService(int port, string dataDirectory) : base(port)
         {
@@ -46,6 +49,12 @@ namespace Services
                 else
                 {
                     var request = JsonConvert.DeserializeObject<Request>(ReadBody(context)) ?? new Request();
+                    if (!_acceptedLicences.Contains(OwnerOf(request)))
+                    {
+                        Refuse(context, 403, "The licence could not be validated.");
+                        return;
+                    }
+
                     var library = LibraryOf(request);
                     switch (path)
                     {
@@ -57,6 +66,17 @@ namespace Services
                         default: Refuse(context, 404, "No such route."); break;
                     }
                 }
+            }
+        }
+
+        /// <summary>
+        /// For a test's own call only: the service then takes this licence identity as validated.
+        /// </summary>
+        public void AcceptLicence(string sku, string licenceKey, string domain, string hash)
+        {
+            lock (_libraries)
+            {
+                _acceptedLicences.Add(OwnerOf(new Request { Sku = sku, LicenceKey = licenceKey, Domain = domain, Hash = hash }));
             }
         }
 
@@ -226,7 +246,7 @@ namespace Services
         }
 
         /// <summary>
-        /// Each caller's audio is kept apart by its identity fields; they are not checked.
+        /// Each caller's audio is kept apart by its identity fields.
         /// </summary>
         private static string OwnerOf(Request request)
         {
