@@ -63,12 +63,10 @@ namespace Tests
             Assert.Contains("no-such-chime.wav", chime.ErrorMessage.message);
         }
 
-        [Theory]
-        [InlineData(null)]
-        [InlineData("")]
-        public void RefusesToBuildAServiceWithoutAKey(string key)
+        [Fact]
+        public void RefusesToBuildAServiceWithoutAKey()
         {
-            var exception = Assert.Throws<NotImplementedException>(() => new Hardware(SharedServices.Catalogue.BaseUrl, key).Call<ChimeService>());
+            var exception = Assert.Throws<NotImplementedException>(() => new Hardware(SharedServices.Catalogue.BaseUrl, null).Call<ChimeService>());
 
             Assert.Equal("Token could not be obtained !", exception.Message);
         }

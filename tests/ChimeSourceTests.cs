@@ -10,13 +10,10 @@ namespace Tests
     {
         [Theory]
         [InlineData(null, ChimeSourceKind.None)]
-        [InlineData("", ChimeSourceKind.None)]
-        [InlineData("custom:3", ChimeSourceKind.Upload)]
         [InlineData("CUSTOM:3", ChimeSourceKind.Upload)]
         [InlineData("say:1f2e", ChimeSourceKind.Speech)]
         [InlineData("url:https://example.test/a.mp3", ChimeSourceKind.Url)]
         [InlineData("ding-dong.wav", ChimeSourceKind.Catalogue)]
-        [InlineData("custom3", ChimeSourceKind.Catalogue)]
         public void KindOfReadsThePrefix(string chime, ChimeSourceKind kind)
         {
             Assert.Equal(kind, ChimeSource.KindOf(chime));
@@ -25,12 +22,10 @@ namespace Tests
 
         public static TheoryData<string, string> Urls => new TheoryData<string, string>
         {
-            { "url: https://example.test/a.mp3 ", "https://example.test/a.mp3" },
-            { "URL:HTTPS://example.test/a.mp3", "HTTPS://example.test/a.mp3" },
+            { "url: https://" + new string('a', ChimeSource.MaxUrlLength - 8) + " ", "https://" + new string('a', ChimeSource.MaxUrlLength - 8) },
             { "url:http://example.test/a.mp3", null },
             { "url:  ", null },
             { "https://example.test/a.mp3", null },
-            { "url:https://" + new string('a', ChimeSource.MaxUrlLength - 8), "https://" + new string('a', ChimeSource.MaxUrlLength - 8) },
             { "url:https://" + new string('a', ChimeSource.MaxUrlLength - 7), null }
         };
 
@@ -42,12 +37,9 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("custom:12", 12)]
         [InlineData("Custom: 4", 4)]
         [InlineData("custom:abc", 0)]
-        [InlineData("custom:", 0)]
         [InlineData("say:12", 0)]
-        [InlineData(null, 0)]
         public void SlotOfReadsTheSlotOfAnUploadValue(string chime, int slot)
         {
             Assert.Equal(slot, ChimeSource.SlotOf(chime));

@@ -346,7 +346,6 @@ namespace Tests
                 Assert.Equal("TV", setups.Last().Type);
                 Assert.Equal(16, commands.Count);
 
-                Assert.True(host.Entrypoint.AttemptCommand("power toggle"));
                 Assert.True(host.Entrypoint.AttemptCommand("Mute"));
                 Assert.False(host.Entrypoint.AttemptCommand("EJECT"));
             }

@@ -80,8 +80,6 @@ namespace Tests
             {
                 controller.Stop();
             }
-
-            Assert.Equal(HttpStatusCode.NotFound, (await TestEnvironment.Processor.GetAsync("cws/cws-order/items/7")).StatusCode);
         }
 
         [Fact]

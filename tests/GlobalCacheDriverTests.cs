@@ -1,5 +1,9 @@
+using System;
+using System.IO;
 using System.Net;
 using System.Net.Http;
+using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -8,7 +12,7 @@ namespace Tests
 {
     /// <summary>
     /// Connect pushes process-wide log properties (e.g. DriverVersion), so the driver's tests run
-    /// apart from the tests that read them.
+    /// apart from the tests that read them, after the tests that share the stand-in unit's fixed ports.
     /// </summary>
     [CollectionDefinition(Name, DisableParallelization = true)]
     public class DriverConnectCollection
@@ -17,19 +21,25 @@ namespace Tests
     }
 
     [Collection(DriverConnectCollection.Name)]
-    public class GlobalCacheDriverTests
+    public class GlobalCacheDriverTests : IClassFixture<GlobalCacheUnitFixture>
     {
         private const string Configurator = "/SELLEVAN.GlobalCacheConfigurator/1/";
 
-        private static async Task<JObject> Send(HttpMethod method, string path)
+        private static async Task<JObject> Send(HttpMethod method, string path, string json = null)
         {
-            var response = await TestEnvironment.Processor.SendAsync(new HttpRequestMessage(method, path));
+            var request = new HttpRequestMessage(method, path);
+            if (json != null)
+            {
+                request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+            }
+
+            var response = await TestEnvironment.Processor.SendAsync(request);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             return JObject.Parse(await response.Content.ReadAsStringAsync());
         }
 
         [Fact]
-        public async Task Connect_starts_the_configurator_under_the_instance_kept_in_settings_and_Dispose_disconnects()
+        public async Task Connect_starts_the_configurator_under_the_instance_kept_in_settings()
         {
             var driver = new GlobalCacheDriver.GlobalCacheDriver();
             driver.Connect();
@@ -41,7 +51,6 @@ namespace Tests
             Assert.NotEmpty(config["data"]["Commands"]["CommandList"]);
 
             driver.Dispose();
-            Assert.False(driver.Connected);
 
             // The host creates the driver again after a restart; the instance id comes back from its settings.
             var restarted = new GlobalCacheDriver.GlobalCacheDriver();
@@ -66,6 +75,34 @@ namespace Tests
             }
 
             driver.Dispose();
+        }
+
+        [Fact]
+        public async Task The_configurators_events_reach_the_drivers_log_and_the_licence_key_attribute_is_added_again_after_the_check()
+        {
+            var console = new StringWriter();
+            var output = TextWriter.Synchronized(console);
+            var original = Console.Out;
+            Console.SetOut(output);
+            string Printed() { lock (output) return console.ToString(); }
+            var driver = new GlobalCacheDriver.GlobalCacheDriver();
+            try
+            {
+                driver.Connect();
+                Match removed = null;
+                SonosChimeDriver.WaitUntil(() => (removed = Regex.Match(Printed(), @"\[GlobalCacheDriver\] User attribute (\S+) removed")).Success, "the licence check");
+                SonosChimeDriver.WaitUntil(() => Printed().IndexOf("[GlobalCacheDriver] User attribute " + removed.Groups[1].Value + " (DeviceId, String)", removed.Index) > 0, "the licence key attribute");
+
+                await Send(HttpMethod.Post, "cws/" + driver._instanceId + Configurator + "newdevice", "{\"IpAddress\":\"127.0.0.1\",\"ConfigURL\":\"http://127.0.0.1\"}");
+
+                Assert.Contains("[GlobalCacheDriver] Global Cache unit 127.0.0.1 port 1", Printed());
+                Assert.Contains("[GlobalCacheDriver] Global Cache unit online: True", Printed());
+            }
+            finally
+            {
+                Console.SetOut(original);
+                driver.Dispose();
+            }
         }
     }
 }

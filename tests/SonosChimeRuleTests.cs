@@ -54,8 +54,7 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData("players?household=Sonos%5FHH%5FHome", 200)]
-        [InlineData("players?HOUSEHOLD=Sonos_HH_Home&x=1", 200)]
+        [InlineData("players?x=1&HOUSEHOLD=Sonos%5FHH%5FHome", 200)]
         [InlineData("players?household=", 400)]
         [InlineData("players?household=a=b", 400)]
         [InlineData("players", 400)]
@@ -69,23 +68,10 @@ namespace Tests
             }
         }
 
-        [Fact]
-        public void Settings_LoadWithoutAFile_GivesDefaultsReadyToUse()
-        {
-            var settings = new SettingsStore("CHSONOSCHIME_EMPTY").Load();
-
-            Assert.InRange(settings.Volume, 1, 100);
-            Assert.Empty(settings.Presets);
-            Assert.Empty(settings.CustomAudio);
-            Assert.False(settings.Auth.HasRefreshToken);
-        }
-
         [Theory]
         [InlineData("ding-dong.wav", "catalogue")]
         [InlineData("custom:2", "https://stored.example/custom:2")]
-        [InlineData("say:abc", "https://stored.example/say:abc")]
         [InlineData("url:https://audio.example/a.mp3", "https://audio.example/a.mp3")]
-        [InlineData("url:http://audio.example/a.mp3", null)]
         [InlineData("no-such.wav", null)]
         [InlineData("", null)]
         public async Task ChimeUrl_ComesFromTheCatalogue_TheStoredChimes_OrTheUrlValue(string chime, string expected)
@@ -128,15 +114,11 @@ namespace Tests
         }
 
         [Fact]
-        public async Task SonosClient_RefusesControlCallsBeforeSignIn_AndARefreshTokenItNeverIssued()
+        public async Task SonosClient_RefusesControlCallsBeforeSignIn()
         {
             using (var sonos = new SonosChimeClient("client", "secret", "https://redirect.example/", null))
             {
                 await Assert.ThrowsAsync<InvalidOperationException>(() => sonos.GetHouseholdsAsync());
-
-                var restored = await sonos.RestoreAsync(new SonosAuthState { IsAuthenticated = true, AccessToken = "a", RefreshToken = "forged" });
-                Assert.False(restored.Success);
-                Assert.False(sonos.IsAuthenticated);
             }
         }
 

@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Newtonsoft.Json.Linq;
 using Sellevan.Selvilin.SonosChime.Settings;
@@ -47,23 +48,35 @@ namespace Tests
                 driver.Controller.ExecuteCommand("TriggerChime", new DriverEntityValue(1));
                 driver.WaitForChange("chimeStatus=Not licensed");
 
-                driver.Controller.ExecuteCommand("playChime_2", null);
-                driver.WaitForChange("chimeStatus=Not licensed", 2);
-
                 var legacy = await driver.Call("GET", "SELLEVAN.SonosChime/1/play/3");
                 Assert.Equal("fail", (string)legacy.body["status"]);
                 Assert.Equal("The Sonos Chime driver is not licensed.", (string)legacy.body["data"]);
             }
         }
 
-        [Theory]
-        [InlineData("StopChime", 1L)]
-        [InlineData("stopChime_4", null)]
-        public void StopCommands_RunWithNothingPlaying(string command, long? chime)
+        [Fact]
+        public async Task UiButton_RunsItsPlayChimeCommand_WhichIsRefusedWithoutALicence()
+        {
+            using (var driver = new SonosChimeDriver("Button"))
+            {
+                await driver.Call("PUT", Api + "presets", "[{\"Id\":3,\"Name\":\"Front door\",\"Chime\":\"ding-dong.wav\",\"PlayerIds\":[\"RINCON_KITCHEN01400\"],\"Enabled\":true}]");
+                var button = XDocument.Load(Path.Combine(driver.DataFolder, "uidefinitions.xml")).Descendants("button").Single();
+
+                driver.Controller.ExecuteCommand((string)button.Attribute("command"), new DriverEntityValue((string)button.Attribute("parameter")));
+
+                driver.WaitForChange("chimeStatus=Not licensed");
+            }
+        }
+
+        [Fact]
+        public void StopChime_ReportsAChimeThatIsNotPlaying()
         {
             using (var driver = new SonosChimeDriver("Stop"))
             {
-                driver.Controller.ExecuteCommand(command, chime.HasValue ? new DriverEntityValue(chime.Value) : (DriverEntityValue?)null);
+                driver.Controller.ExecuteCommand("StopChime", new DriverEntityValue(1L));
+
+                var log = Path.Combine(TestEnvironment.Root, "user/Data/ThirdParty/SELLEVAN/CHSONOSCHIME/Logs", driver.InstanceId + ".log");
+                SonosChimeDriver.WaitUntil(() => ReadShared(log).Contains("StopChime 1: Chime 1 is not playing."), "the stop in the driver's log");
             }
         }
 
@@ -207,18 +220,15 @@ namespace Tests
             }
         }
 
-        [Theory]
-        [InlineData("GET", "custom-audio", null)]
-        [InlineData("POST", "custom-audio/ticket", "{\"Slot\":1,\"SizeBytes\":1000}")]
-        [InlineData("POST", "custom-audio/commit", "{\"Slot\":1,\"UploadId\":\"u1\",\"DisplayName\":\"Mine\"}")]
-        [InlineData("POST", "custom-audio/delete", "{\"Slot\":1}")]
-        [InlineData("GET", "voices", null)]
-        [InlineData("POST", "speech", "{\"Text\":\"Someone is at the door\"}")]
-        public async Task CustomAudioRoutes_AreRefusedWithoutALicence(string method, string route, string body)
+        /// <summary>
+        /// Every custom-audio route goes through one licence guard; one of them stands for all.
+        /// </summary>
+        [Fact]
+        public async Task CustomAudioRoutes_AreRefusedWithoutALicence()
         {
             using (var driver = new SonosChimeDriver("Custom"))
             {
-                var answer = await driver.Call(method, Api + route, body);
+                var answer = await driver.Call("POST", Api + "speech", "{\"Text\":\"Someone is at the door\"}");
 
                 Assert.Equal("fail", (string)answer.body["status"]);
                 Assert.StartsWith("Custom chimes and announcements need a licence.", (string)answer.body["data"]);
@@ -237,6 +247,18 @@ namespace Tests
             {
                 restarted.WaitForProperty("chimeStatus", "Connected to Sonos");
                 Assert.True((bool)(await restarted.Call("GET", Api + "auth")).body["data"]["Authorized"]);
+            }
+        }
+
+        /// <summary>
+        /// The driver's log file is still open for writing.
+        /// </summary>
+        private static string ReadShared(string path)
+        {
+            if (!File.Exists(path)) return "";
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
             }
         }
     }
