@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Threading;
 using System.Threading.Tasks;
 using AzureFunction.Library;
 using AzureFunction.Library.Service.Abstract;
@@ -69,6 +72,47 @@ namespace Tests
             var exception = Assert.Throws<NotImplementedException>(() => new Hardware(SharedServices.Catalogue.BaseUrl, null).Call<ChimeService>());
 
             Assert.Equal("Token could not be obtained !", exception.Message);
+        }
+    }
+
+    /// <summary>
+    /// Swaps the library's static client for one whose every answer is 401 with no body, as the
+    /// function host answers a wrong key, and that records the key each request carried.
+    /// </summary>
+    [Collection(RunApartCollection.Name)]
+    public class AzureFunctionLibraryRefusalTests
+    {
+        private sealed class Refusing : HttpMessageHandler
+        {
+            public readonly List<string> Keys = new List<string>();
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                Keys.Add(string.Join(",", request.Headers.GetValues("x-functions-key")));
+                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.Unauthorized));
+            }
+        }
+
+        [Fact]
+        public async Task EachServiceSendsItsOwnKeyAndRecordsARefusalWithNoBody()
+        {
+            var shared = IHardwareService._client;
+            var refusing = new Refusing();
+            IHardwareService._client = new HttpClient(refusing) { BaseAddress = new Uri(SharedServices.Catalogue.BaseUrl) };
+            try
+            {
+                var first = new Hardware(SharedServices.Catalogue.BaseUrl, "first-key").Call<ChimeService>();
+                var second = new Hardware(SharedServices.Catalogue.BaseUrl, "second-key").Call<ChimeService>();
+
+                Assert.Equal(401, (await first.GetAllChimesEndpoint()).StatusCode);
+                Assert.Equal(401, (await second.GetAllChimeNamesEndpoint()).StatusCode);
+                Assert.Equal(401, (await first.GetChimeByFileNameEndpoint("chimes", "ding-dong.wav")).StatusCode);
+                Assert.Equal(new[] { "first-key", "second-key", "first-key" }, refusing.Keys);
+            }
+            finally
+            {
+                IHardwareService._client = shared;
+            }
         }
     }
 }

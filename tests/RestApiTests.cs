@@ -168,4 +168,17 @@ namespace Tests
             return LogFactory.GetLogger(null, null, null, new List<(string name, object property)>(), new SinkCondition());
         }
     }
+
+    [Collection(RunApartCollection.Name)]
+    public class DiscoveryTimeTests
+    {
+        [Fact]
+        public void DiscoveryShorterThanASecondEndsWhenNoUnitAnnounces()
+        {
+            var discovery = Task.Run(() => ITachDiscovery.DiscoverSocket(IPAddress.Parse("127.0.0.1"), 0.5f));
+
+            Assert.True(discovery.Wait(5000), "discovery still waiting");
+            Assert.Empty(discovery.Result);
+        }
+    }
 }

@@ -18,8 +18,8 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The chime drivers share one settings file per process, so their tests run one at a time,
-    /// against one Sonos stand-in and the shared catalogue and custom audio services.
+    /// The chime drivers' tests run one at a time, against one Sonos stand-in and the shared
+    /// catalogue and custom audio services.
     /// </summary>
     [CollectionDefinition(Name)]
     public class SonosChimeCollection : ICollectionFixture<SonosChimeFixture>
@@ -52,19 +52,18 @@ namespace Tests
     /// </summary>
     internal sealed class SonosChimeDriver : IDisposable
     {
-        private static readonly string SettingsFile = Path.Combine(TestEnvironment.Root, "user/Data/ThirdParty/SELLEVAN/CHSONOSCHIME/settings.json");
-
         private readonly List<string> _changes = new List<string>();
 
         /// <param name="driverId">Letters and digits only, so the instance id is predictable.</param>
         public SonosChimeDriver(string driverId, bool clearSettings = true)
         {
-            if (clearSettings && File.Exists(SettingsFile))
+            InstanceId = "00_CHSONOSCHIME_" + driverId;
+            var settingsFile = Path.Combine(TestEnvironment.Root, "user/Data/ThirdParty/SELLEVAN/CHSONOSCHIME", InstanceId, "settings.json");
+            if (clearSettings && File.Exists(settingsFile))
             {
-                File.Delete(SettingsFile);
+                File.Delete(settingsFile);
             }
 
-            InstanceId = "00_CHSONOSCHIME_" + driverId;
             DataFolder = Path.Combine(TestEnvironment.Root, "drivers", Guid.NewGuid().ToString("N"));
             Controller = new SonosChimeEntryPoint().CreateDriverControllerInstance(new DriverControllerCreationArgs(driverId, DataFolder));
             Controller.PropertyChanged += (sender, change) => Record(change.Id + "=" + change.Value);

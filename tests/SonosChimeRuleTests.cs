@@ -49,7 +49,7 @@ namespace Tests
                 var answer = await driver.Call("PUT", Api + "volume", "{\"Volume\":" + sent + "}");
 
                 Assert.Equal(kept, (int)answer.body["data"]);
-                Assert.Equal(kept, new SettingsStore("CHSONOSCHIME").Load().Volume);
+                Assert.Equal(kept, new SettingsStore("CHSONOSCHIME", driver.InstanceId).Load().Volume);
             }
         }
 

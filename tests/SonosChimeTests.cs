@@ -81,14 +81,22 @@ namespace Tests
         }
 
         [Fact]
-        public async Task ChimeLevel_SetsTheDefaultVolume()
+        public async Task ChimeLevel_SetsTheDefaultVolume_OfItsOwnDriver()
         {
             using (var driver = new SonosChimeDriver("Level"))
+            using (var other = new SonosChimeDriver("OtherLevel"))
             {
                 driver.Controller.ExecuteCommand("ChimeLevel", new DriverEntityValue(40));
+                other.Controller.ExecuteCommand("ChimeLevel", new DriverEntityValue(60));
 
                 Assert.Equal(40, (int)(await driver.Call("GET", Api + "volume")).body["data"]);
-                Assert.Equal(40, new SettingsStore("CHSONOSCHIME").Load().Volume);
+                Assert.Equal(40, new SettingsStore("CHSONOSCHIME", driver.InstanceId).Load().Volume);
+            }
+
+            // A second driver in the process keeps its own settings, so a restart restores this one's level.
+            using (var restarted = new SonosChimeDriver("Level", clearSettings: false))
+            {
+                Assert.Equal(40, (int)(await restarted.Call("GET", Api + "volume")).body["data"]);
             }
         }
 
@@ -103,7 +111,7 @@ namespace Tests
 
                 var finish = driver.Apply(Action.Finish, "Setup", ("LicenceKey", ""));
                 Assert.Equal("Licensing failed — a valid licence is required. No licence key was entered.", finish.ItemErrors["LicenceKey"]);
-                Assert.Null(new SettingsStore("CHSONOSCHIME").Load().LicenceKey);
+                Assert.Null(new SettingsStore("CHSONOSCHIME", driver.InstanceId).Load().LicenceKey);
             }
         }
 
@@ -137,11 +145,11 @@ namespace Tests
 
                 await driver.Connect();
                 Assert.True((bool)(await driver.Call("GET", Api + "auth")).body["data"]["Authorized"]);
-                Assert.True(new SettingsStore("CHSONOSCHIME").Load().Auth.HasRefreshToken);
+                Assert.True(new SettingsStore("CHSONOSCHIME", driver.InstanceId).Load().Auth.HasRefreshToken);
 
                 var disconnected = await driver.Call("POST", Api + "auth/disconnect");
                 Assert.False((bool)disconnected.body["data"]["Authorized"]);
-                Assert.False(new SettingsStore("CHSONOSCHIME").Load().Auth.HasRefreshToken);
+                Assert.False(new SettingsStore("CHSONOSCHIME", driver.InstanceId).Load().Auth.HasRefreshToken);
                 driver.WaitForProperty("chimeStatus", "Not connected to Sonos");
             }
         }
@@ -209,7 +217,7 @@ namespace Tests
                 var saved = await driver.Call("PUT", Api + "presets", presets);
                 var read = await driver.Call("GET", Api + "presets");
                 Assert.Equal(saved.body["data"].ToString(), read.body["data"].ToString());
-                Assert.Equal(35, new SettingsStore("CHSONOSCHIME").Load().Presets.Single(p => p.Id == 7).Volume);
+                Assert.Equal(35, new SettingsStore("CHSONOSCHIME", driver.InstanceId).Load().Presets.Single(p => p.Id == 7).Volume);
 
                 var ui = File.ReadAllText(Path.Combine(driver.DataFolder, "uidefinitions.xml"));
                 Assert.Contains("parameter=\"playChime_7\"", ui);

@@ -7,6 +7,16 @@ using Services;
 namespace Tests
 {
     /// <summary>
+    /// Tests that change or need to themselves what the whole process shares (the chime library's
+    /// static client, the discovery port with no unit announcing on it) run after the parallel ones.
+    /// </summary>
+    [Xunit.CollectionDefinition(Name, DisableParallelization = true)]
+    public class RunApartCollection
+    {
+        public const string Name = "Run apart";
+    }
+
+    /// <summary>
     /// Points the stand-in processor at a fresh root folder and a free web server port before any
     /// test runs; every test in the process shares that processor.
     /// </summary>

@@ -31,7 +31,6 @@ namespace AzureFunction.Library
             }
 
             var s = new T();
-            // SetUrl must run before SetFunctionKey, because SetUrl may clear the headers.
             s.SetUrl(_baseUrl).SetFunctionKey(_key);
             return s;
         }

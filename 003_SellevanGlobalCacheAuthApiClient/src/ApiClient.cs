@@ -22,10 +22,9 @@ namespace Sellevan.GlobalCache.AuthApiClient
         {
             try
             {
-                // Renew when nothing is cached or when the expiry time plus three seconds has
-                // passed, so a key is still handed out for up to three seconds after its stated
-                // expiry.
-                if (_keyResponse == null || _keyResponse.ExpiresIn.AddSeconds(3) < DateTimeOffset.Now)
+                // Renew when nothing is cached or when the expiry time is less than three seconds
+                // away, so a key is never handed out after its stated expiry.
+                if (_keyResponse == null || _keyResponse.ExpiresIn.AddSeconds(-3) < DateTimeOffset.Now)
                 {
                     // Every renewal waits four seconds before asking the server, including the
                     // very first call.

@@ -29,7 +29,7 @@ namespace Sellevan.Selvilin.SonosChime
         private const string LicenceStatusPlaceholder = "Licence claim complete — press Next.";
 
         // Console log until the constructor replaces it with the driver log for this instance.
-        private static ILog _log = new CrestronConsoleLog();
+        private ILog _log = new CrestronConsoleLog();
 
         private readonly SettingsStore _store;
         private readonly DriverSettings _settings;
@@ -71,7 +71,7 @@ namespace Sellevan.Selvilin.SonosChime
                 DataDrivenConfigurationControllerArgs.FromResources(args, resources, "$root"),
                 ApplyConfigurationItems);
 
-            _store = new SettingsStore(ProductId);
+            _store = new SettingsStore(ProductId, InstanceId);
             _settings = _store.Load();
 
             _sonos = new SonosChimeClient(
@@ -1153,7 +1153,7 @@ namespace Sellevan.Selvilin.SonosChime
             }, null);
         }
 
-        private static void Log(string message)
+        private void Log(string message)
         {
             _log.Event(LogEventLevel.Information, message);
         }
@@ -1161,7 +1161,7 @@ namespace Sellevan.Selvilin.SonosChime
         /// <summary>
         /// For events that have to reach the operator: also written to the processor's error log.
         /// </summary>
-        private static void PersistentLog(string message)
+        private void PersistentLog(string message)
         {
             // Logged at Warning so these events stand out from the Information entries that Log
             // writes.

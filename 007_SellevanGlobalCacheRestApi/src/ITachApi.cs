@@ -25,19 +25,18 @@ namespace Sellevan.GlobalCache.RestApi
     public static class ITachDiscovery
     {
         /// <summary>
-        /// ipAddress selects the local interface, and null means any. discoveryTime is in seconds.
-        /// The socket timeouts truncate it to whole seconds, so 2.7 gives 2000 ms, while the loop
-        /// deadline keeps the fraction.
+        /// ipAddress selects the local interface, and null means any. discoveryTime is in seconds,
+        /// so 2.7 gives socket timeouts of 2700 ms; they are at least 1 ms, as 0 would wait forever.
         /// </summary>
         public static List<GlobalCacheDeviceInfo> DiscoverSocket(IPAddress ipAddress = null, float discoveryTime = 10)
         {
             if (ipAddress == null)
                 ipAddress = IPAddress.Any;
 
-            Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+            using Socket s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
             s.Blocking = true;
-            s.SendTimeout = ((int)discoveryTime*1000);
-            s.ReceiveTimeout = ((int)discoveryTime * 1000);
+            s.SendTimeout = Math.Max(1, (int)(discoveryTime * 1000));
+            s.ReceiveTimeout = Math.Max(1, (int)(discoveryTime * 1000));
 
             // Lets other listeners on this host bind the same port. This must be set before Bind.
             s.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
@@ -87,7 +86,6 @@ namespace Sellevan.GlobalCache.RestApi
                 }
             }
 
-            s.Close();
             return devicesInfo;
         }
 

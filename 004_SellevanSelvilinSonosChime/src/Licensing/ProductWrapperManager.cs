@@ -133,8 +133,8 @@ namespace Sellevan.Selvilin.SonosChime.Licensing
                     + " instanceId=" + _instanceId
                     + " webPath=" + CrestronFileHelperClass.BaseWebPath);
 
-                // Gated so a teardown that disposes us mid-deploy stops the deploy before it
-                // uses the CWS controller.
+                // Gated, here and around the wrapper's construction, so a teardown that disposes us
+                // mid-deploy stops the deploy before it uses the CWS controller.
                 lock (_teardownLock)
                 {
                     if (_disposed) { CrestronConsole.PrintLine("[SonosChime] Product wrapper deploy aborted â€” disposed (hot-swap)."); return; }
@@ -171,18 +171,23 @@ namespace Sellevan.Selvilin.SonosChime.Licensing
                 });
 
                 State = "constructing ProductWrapperComponent";
-                _productWrapper = new ProductWrapperComponent(
-                    _instanceId,
-                    ComponentInstanceId,
-                    client,
-                    _cwsController,
-                    httpClient,
-                    _log.ForContext("ProductWrapper"),
-                    productWebComponents,
-                    CrestronFileHelperClass.BaseComponentsPath,
-                    CrestronFileHelperClass.BaseAssetPath,
-                    driverVersion,
-                    true);
+                lock (_teardownLock)
+                {
+                    if (_disposed) { CrestronConsole.PrintLine("[SonosChime] Product wrapper deploy aborted — disposed (hot-swap)."); return; }
+
+                    _productWrapper = new ProductWrapperComponent(
+                        _instanceId,
+                        ComponentInstanceId,
+                        client,
+                        _cwsController,
+                        httpClient,
+                        _log.ForContext("ProductWrapper"),
+                        productWebComponents,
+                        CrestronFileHelperClass.BaseComponentsPath,
+                        CrestronFileHelperClass.BaseAssetPath,
+                        driverVersion,
+                        true);
+                }
 
                 State = "routes registered";
                 TryLoadProductsComponent(httpClient);
@@ -258,7 +263,8 @@ namespace Sellevan.Selvilin.SonosChime.Licensing
                 var nextNumber = GetNextComponentNumber(webPath);
                 if (nextNumber == 0) return;
 
-                var filePath = Path.Combine(webPath, nextNumber + ".json");
+                // A restart writes over this driver's own file, so the list keeps one entry for it.
+                var filePath = FindComponentJson(webPath, pComponent) ?? Path.Combine(webPath, nextNumber + ".json");
                 System.IO.File.WriteAllText(filePath, JsonConvert.SerializeObject(pComponent, Formatting.Indented));
                 CrestronConsole.PrintLine("[SonosChime] Component JSON written: " + filePath);
             }
@@ -286,6 +292,24 @@ namespace Sellevan.Selvilin.SonosChime.Licensing
             {
                 return 0;
             }
+        }
+
+        /// <summary>The numbered JSON already written for this component (same Id and Name), or null.</summary>
+        private static string FindComponentJson(string outputDir, Component pComponent)
+        {
+            return System.Linq.Enumerable.FirstOrDefault(Directory.GetFiles(outputDir, "*.json"), file =>
+            {
+                try
+                {
+                    var written = JsonConvert.DeserializeObject<Component>(System.IO.File.ReadAllText(file));
+                    return IsNumeric(Path.GetFileNameWithoutExtension(file)) && written != null
+                        && written.Id == pComponent.Id && written.Name == pComponent.Name;
+                }
+                catch
+                {
+                    return false;
+                }
+            });
         }
 
         private static bool IsNumeric(string value) { int n; return int.TryParse(value, out n); }

@@ -6,21 +6,20 @@ using Newtonsoft.Json;
 namespace Sellevan.Selvilin.SonosChime.Settings
 {
     /// <summary>
-    /// Keeps the driver's settings in one JSON file per product:
-    /// &lt;root&gt;/user/Data/ThirdParty/SELLEVAN/&lt;productId&gt;/settings.json.
+    /// Keeps the driver's settings in one JSON file per driver instance:
+    /// &lt;root&gt;/user/Data/ThirdParty/SELLEVAN/&lt;productId&gt;/&lt;instanceId&gt;/settings.json.
     /// </summary>
     public class SettingsStore
     {
         private readonly string _filePath;
-        // Shared by every store, because the driver's instances in one process share the file and
-        // save from different threads.
+        // Shared by every store, because the driver saves from different threads.
         private static readonly object FileLock = new object();
 
-        public SettingsStore(string productId)
+        public SettingsStore(string productId, string instanceId)
         {
             var root = global::Crestron.SimplSharp.CrestronIO.Directory.GetApplicationRootDirectory();
 
-            _filePath = Path.Combine(root, "user/Data/ThirdParty/SELLEVAN", productId, "settings.json");
+            _filePath = Path.Combine(root, "user/Data/ThirdParty/SELLEVAN", productId, instanceId, "settings.json");
         }
 
         /// <summary>

@@ -72,6 +72,7 @@ namespace GlobalCacheDriver
                 historyLog.Event(LogEventLevel.Debug, "Using stored instance id " + this._instanceId);
             }
             
+            _resourceLoggingTimer?.Dispose();
             _resourceLoggingTimer = new global::System.Timers.Timer();
             _resourceLoggingTimer.Interval = TimeSpan.FromHours(24).TotalMilliseconds;
             _resourceLoggingTimer.Elapsed += ResourceLoggingTimer_Tick;

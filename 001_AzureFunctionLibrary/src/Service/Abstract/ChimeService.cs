@@ -1,6 +1,7 @@
 using AzureFunction.Library.Constant;
 using AzureFunction.Library.DTO.Room;
 using Newtonsoft.Json;
+using System.Net;
 using System.Net.Http;
 using System.Threading.Tasks;
 
@@ -15,10 +16,10 @@ namespace AzureFunction.Library.Service.Abstract
         {
             string url = HardwareEndpoints.GetAllChimeNamesEndpoint;
             // A non-success status does not throw; the body is still parsed and the status is
-            // recorded.
-            HttpResponseMessage response = await _client.GetAsync(url);
+            // recorded, also when the body is empty.
+            HttpResponseMessage response = await GetAsync(url);
 
-            var dto = JsonConvert.DeserializeObject<ChimeNameResponseDTO>(await response.Content.ReadAsStringAsync());
+            var dto = JsonConvert.DeserializeObject<ChimeNameResponseDTO>(await response.Content.ReadAsStringAsync()) ?? new ChimeNameResponseDTO();
             // GetHashCode on the status enum gives its numeric value, for example 200 or 404.
             dto.StatusCode = response.StatusCode.GetHashCode();
             return dto;
@@ -27,21 +28,21 @@ namespace AzureFunction.Library.Service.Abstract
         public async Task<ChimesResponseDTO> GetAllChimesEndpoint()
         {
             string url = HardwareEndpoints.GetAllChimesEndpoint;
-            HttpResponseMessage response = await _client.GetAsync(url);
+            HttpResponseMessage response = await GetAsync(url);
 
-            var dto = JsonConvert.DeserializeObject<ChimesResponseDTO>(await response.Content.ReadAsStringAsync());
+            var dto = JsonConvert.DeserializeObject<ChimesResponseDTO>(await response.Content.ReadAsStringAsync()) ?? new ChimesResponseDTO();
             dto.StatusCode = response.StatusCode.GetHashCode();
             return dto;
         }        
 
         public async Task<ChimeDetailResponseDTO> GetChimeByFileNameEndpoint(string containerName, string fileName)
         {
-            // Fills the container and name into the query string as given, for example
-            // container=a&name=b.wav.
-            string url = string.Format(HardwareEndpoints.GetChimeByFileNameEndpoint, containerName, fileName);
-            HttpResponseMessage response = await _client.GetAsync(url);
+            // Fills the container and name into the query string URL-encoded, for example
+            // container=a&name=b+c.wav for the name "b c.wav".
+            string url = string.Format(HardwareEndpoints.GetChimeByFileNameEndpoint, WebUtility.UrlEncode(containerName), WebUtility.UrlEncode(fileName));
+            HttpResponseMessage response = await GetAsync(url);
 
-            var dto = JsonConvert.DeserializeObject<ChimeDetailResponseDTO>(await response.Content.ReadAsStringAsync());
+            var dto = JsonConvert.DeserializeObject<ChimeDetailResponseDTO>(await response.Content.ReadAsStringAsync()) ?? new ChimeDetailResponseDTO();
             dto.StatusCode = response.StatusCode.GetHashCode();
             return dto;
         }

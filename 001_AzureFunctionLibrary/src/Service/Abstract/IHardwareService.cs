@@ -1,15 +1,17 @@
 using System;
 using System.Net.Http;
+using System.Threading.Tasks;
 
 namespace AzureFunction.Library.Service.Abstract
 {
     /// <summary>
-    /// All services share one static client, so the base address and headers set here apply to
-    /// every instance.
+    /// All services share one static client, so the base address set here applies to every
+    /// instance. The key stays with each service and goes out on each of its requests.
     /// </summary>
     public abstract class IHardwareService
     {        
         public static HttpClient _client = new HttpClient();
+        private string _key;
 
         public IHardwareService SetUrl(string baseUrl)
         {
@@ -19,19 +21,20 @@ namespace AzureFunction.Library.Service.Abstract
             {
                 _client.BaseAddress = new Uri(baseUrl);
             }
-            else
-            {
-                // Clearing here keeps the key header from gathering a second value on each later
-                // Call.
-                _client.DefaultRequestHeaders.Clear();
-            }
             return this;
         }
 
         public IHardwareService SetFunctionKey(string key)
         {
-            _client.DefaultRequestHeaders.Add("x-functions-key", key);
+            _key = key;
             return this;
+        }
+
+        protected Task<HttpResponseMessage> GetAsync(string url)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, url);
+            request.Headers.Add("x-functions-key", _key);
+            return _client.SendAsync(request);
         }
     }
 }
