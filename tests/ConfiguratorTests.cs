@@ -250,6 +250,8 @@ namespace Tests
         {
             using (var host = new ConfiguratorHost())
             {
+                await host.Call(HttpMethod.Patch, "codeset/commands", "", HttpStatusCode.BadRequest);
+                Assert.Equal("Power On", (string)(await host.Commands())[0]["Name"]);
                 var replaced = await host.Call(HttpMethod.Patch, "codeset/commands", new { CommandList = new[] { new { Id = "a", Name = "Input 1", Alias = "INPUT HDMI 1", Order = 1, Events = new object[0] } } });
                 Assert.Equal("Input 1", (string)replaced["CommandList"].Single()["Name"]);
                 await host.Post("codeset/" + ConfiguratorHost.Sony + "/" + ConfiguratorHost.Sony + "/TV/" + ConfiguratorHost.Sony);
@@ -322,8 +324,24 @@ namespace Tests
             using (var host = new ConfiguratorHost())
             {
                 Assert.True((bool)await host.Post("testconnection", new { IpAddress = "127.0.0.1" }));
+                Assert.False((bool)await host.Post("testconnection", new { IpAddress = "no-such-host.invalid" }));
+                var ping = new PingClass { Online = true };
+                Assert.False(ping.Ping("no-such-host.invalid"));
+                Assert.False(ping.Online);
                 Assert.Equal("Ip Address not correctly formed", (string)await host.Post("testconnection", new { IpAddress = "" }));
                 await host.Call(HttpMethod.Get, "testconnection", null, HttpStatusCode.MethodNotAllowed);
+            }
+        }
+
+        [Fact]
+        public async Task A_test_play_that_reaches_no_unit_is_reported_as_failed()
+        {
+            using (var host = new ConfiguratorHost())
+            {
+                await host.Post("newdevice", new { IpAddress = "127.0.0.2", ConfigURL = "http://127.0.0.2" });
+                await host.Post("codeset/" + ConfiguratorHost.Sony + "/" + ConfiguratorHost.Sony + "/TV/" + ConfiguratorHost.Sony);
+                var mute = await host.Command("Mute");
+                Assert.Equal("Fail", (string)(await host.Post("codeset/commands/" + mute["Id"] + "/" + mute["Events"][0]["Id"] + "/Test"))["Status"]);
             }
         }
 
@@ -450,6 +468,22 @@ namespace Tests
 
                 host.Entrypoint.StopSend();
                 Assert.Equal(new[] { "stopir,1:2" }, await Received(1));
+            }
+        }
+
+        [Fact]
+        public async Task A_bad_port_or_a_restore_without_a_device_keeps_the_unit_connected()
+        {
+            using (var host = new ConfiguratorHost())
+            {
+                var online = new List<bool>();
+                host.Entrypoint.ConnectedEvent += (s, e) => online.Add(e.Online);
+                await host.Post("newdevice", new { IpAddress = "127.0.0.1", ConfigURL = "http://127.0.0.1" });
+                await host.Call(HttpMethod.Post, "currentdevice/port/abc", null, HttpStatusCode.InternalServerError);
+                host.Entrypoint.GetInfo();
+                Assert.Equal("Restore Failed : Command List Missing in your configuration", (string)await host.Post("configurator", "{}"));
+                host.Entrypoint.GetInfo();
+                Assert.Equal(new[] { true, true, true }, online);
             }
         }
 

@@ -438,6 +438,7 @@ namespace GlobalCacheConfigurator
                         ? new GlobalCacheDeviceInfoViewModel(ActiveDevice, _currentMake, _currentType, _currentModel)
                         : null,
                     Commands = _commands,
+                    CustomCodeset = _uploadedBrand,
                     Codeset = _codeSet
                 };
 
@@ -933,7 +934,7 @@ namespace GlobalCacheConfigurator
 
                 if (updateDevice)
                 {
-                    if (ActiveDevice != null)
+                    if (ActiveDevice != null && contentData.ActiveDeviceInfo?.DeviceInfo != null)
                     {
                         ActiveDevice?.Dispose();
                         OnConnectionStateChange(false);
@@ -1044,7 +1045,7 @@ namespace GlobalCacheConfigurator
                 {
                     var pingHandler = new PingClass();
 
-                    if (String.IsNullOrEmpty(ipAddressViewModel.IpAddress))
+                    if (String.IsNullOrEmpty(ipAddressViewModel?.IpAddress))
                     {
                         response.SetStatusCode(200);
                         response.SetContentType(HttpCwsResources.ContentTypeJson);
@@ -1076,7 +1077,7 @@ namespace GlobalCacheConfigurator
                     response.UnsupportedMethodError(request.HttpMethod);
                 }
             }
-            catch (JsonSerializationException)
+            catch (JsonException)
             {
                 response.JsonError(request.HttpMethod);
             }
@@ -1100,6 +1101,11 @@ namespace GlobalCacheConfigurator
                 else if (request.HttpMethod == HttpCwsResources.PATCH)
                 {
                     var contentdata = JsonConvert.DeserializeObject<DriverCommands>(request.GetContents());
+                    if (contentdata == null)
+                    {
+                        response.JsonError(request.GetContents());
+                        return;
+                    }
                     _commands.CommandEventListChanged -= CommandsOnCommandEventListChanged;
                     _commands = contentdata;
                     _commands.CommandEventListChanged += CommandsOnCommandEventListChanged;
@@ -1491,6 +1497,7 @@ namespace GlobalCacheConfigurator
             catch (Exception e)
             {
                 _log.Exception(e,"Error in Crud for Codeset");
+                response.Error(e);
             }
         }
 
@@ -2266,7 +2273,7 @@ namespace GlobalCacheConfigurator
                     }
                     else
                     {
-                        _codeSet = _uploadedBrand.codeset;
+                        _codeSet = _uploadedBrand.codeset?.ToList();
                     }
                 }
                 else
@@ -2520,7 +2527,7 @@ namespace GlobalCacheConfigurator
         {
             if (request.HttpMethod == HttpCwsResources.GET)
             {
-                var codeSetResult = _codeSet.Select(code => new CodeViewModel
+                var codeSetResult = _codeSet?.Select(code => new CodeViewModel
                 {
                     SetId = code.SetId, Function = code.Function
                 }).ToList();

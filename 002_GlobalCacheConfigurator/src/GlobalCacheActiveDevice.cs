@@ -148,7 +148,7 @@ namespace GlobalCacheConfigurator
 
 		/// <summary>
 		/// Sends one event, reconnecting and resending once if the session is down or the send
-		/// returns null. The result is always reported as success.
+		/// returns null. The result is reported as a failure when the last send got no reply.
 		/// </summary>
 		private async Task<IrCommandResponseViewModel> SendRawReconnect(FunctionEvent functionEvent)
 		{
@@ -159,15 +159,16 @@ namespace GlobalCacheConfigurator
 				data = functionEvent.data.PrepareforSend(Port, functionEvent.Repeat.Value);
 			}
 
+			byte[] param;
 			if (iTach.IsConnectionActive)
 			{
-				var param = await iTach.SendRaw(data);
+				param = await iTach.SendRaw(data);
 				if (param == null)
 				{
 					_log.Event(LogEventLevel.Error, "Send Attempt Failed Reconnecting ");
 					await iTach.Connect(DeviceInfo.IpAddress, 4998);
 					_log.Event(LogEventLevel.Error, "Connected .. resending ");
-					await iTach.SendRaw(data);
+					param = await iTach.SendRaw(data);
 				}
 			}
 			else
@@ -175,21 +176,21 @@ namespace GlobalCacheConfigurator
 				_log.Event(LogEventLevel.Error, "Reconnecting ");
 				await iTach.Connect(DeviceInfo.IpAddress, 4998);
 				_log.Event(LogEventLevel.Error, "Connected ");
-				await iTach.SendRaw(data);
+				param = await iTach.SendRaw(data);
 			}
 
-			return new IrCommandResponseViewModel(functionEvent, true);
+			return new IrCommandResponseViewModel(functionEvent, param != null);
 		}
 
 		/// <summary>
 		/// Tears down the session and reconnects synchronously on the new port; short.Parse throws
-		/// on non-numeric or out-of-range text.
+		/// on non-numeric or out-of-range text before the session is touched.
 		/// </summary>
 		public void SetPort(string port)
 		{
+			Port = short.Parse(port);
 			iTach.Disconnect();
 			iTach.Dispose();
-			Port = short.Parse(port);
 			iTach = new ITachApi(1, Port, _log);
 			iTach.Connect(DeviceInfo.IpAddress, 4998).Wait();
 		}

@@ -79,13 +79,19 @@ namespace GlobalCacheConfigurator
 
 		public bool Ping(string host)
 		{
-			var pingSender = new Ping();
+			using var pingSender = new Ping();
 			PingReply reply = null;
 
 
 			// Timeout is 60 ms and Send blocks until reply or timeout; Host must be set, a null
-			// host throws.
-			reply = pingSender.Send(host, 60);
+			// host throws. A host that can't be resolved or a failed send counts as offline.
+			try
+			{
+				reply = pingSender.Send(host, 60);
+			}
+			catch (PingException)
+			{
+			}
 
 			if (reply != null)
 			{
@@ -137,6 +143,7 @@ namespace GlobalCacheConfigurator
 				return state;
 			}
 
+			Online = false;
 			return false;
 		}
 
