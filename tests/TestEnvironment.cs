@@ -8,7 +8,8 @@ namespace Tests
 {
     /// <summary>
     /// Tests that change or need to themselves what the whole process shares (the chime library's
-    /// static client, the discovery port with no unit announcing on it) run after the parallel ones.
+    /// static client; 127.0.0.1 with no stand-in unit listening or announcing) run after the
+    /// parallel ones.
     /// </summary>
     [Xunit.CollectionDefinition(Name, DisableParallelization = true)]
     public class RunApartCollection
