@@ -173,12 +173,12 @@ namespace Tests
     public class DiscoveryTimeTests
     {
         [Fact]
-        public void DiscoveryShorterThanASecondEndsWhenNoUnitAnnounces()
+        public async Task DiscoveryShorterThanASecondEndsWhenNoUnitAnnounces()
         {
             var discovery = Task.Run(() => ITachDiscovery.DiscoverSocket(IPAddress.Parse("127.0.0.1"), 0.5f));
 
-            Assert.True(discovery.Wait(5000), "discovery still waiting");
-            Assert.Empty(discovery.Result);
+            Assert.Same(discovery, await Task.WhenAny(discovery, Task.Delay(5000)));
+            Assert.Empty(await discovery);
         }
     }
 }
