@@ -168,8 +168,8 @@ namespace GlobalCacheConfigurator
                 
             }
 
-            var v = _commands.CommandList.Count;
-            _log.Event(LogEventLevel.Debug, $"Added {v} Commands From Calling Application ");
+            var callerCommandCount = _commands.CommandList.Count;
+            _log.Event(LogEventLevel.Debug, $"Added {callerCommandCount} Commands From Calling Application ");
 
 
             // Then go ahead and add standard com managment options as well
@@ -190,9 +190,9 @@ namespace GlobalCacheConfigurator
                 }
             }
 
-            var m = _commands.CommandList.Count;
-            _log.Event(LogEventLevel.Debug, $"Added {m - v} Default Commands for SetChannel");
-            _log.Event(LogEventLevel.Debug, $"In Total {m} Commands");
+            var totalCommandCount = _commands.CommandList.Count;
+            _log.Event(LogEventLevel.Debug, $"Added {totalCommandCount - callerCommandCount} Default Commands for SetChannel");
+            _log.Event(LogEventLevel.Debug, $"In Total {totalCommandCount} Commands");
 
             TrySaveConfigToFile();
 
@@ -342,15 +342,15 @@ namespace GlobalCacheConfigurator
                 {
                     var getconfig = File.ReadAllText(_configFilePath);
                     var configfromfile = JsonConvert.DeserializeObject<ConfiguratorViewModel>(getconfig);
-                    var (item1, item2) = RestoreFromBackup(configfromfile);
-                    if (item1)
+                    var (restored, message) = RestoreFromBackup(configfromfile);
+                    if (restored)
                     {
                         _log.Event(LogEventLevel.Debug, "Successfully Restored From Persistant Storage");
                         return true;
                     }
 
                     _log.Event(LogEventLevel.Debug, " Restore failed ");
-                    _log.Event(LogEventLevel.Debug, " " + item2 + " ");
+                    _log.Event(LogEventLevel.Debug, " " + message + " ");
              
                     return false;
 
@@ -767,9 +767,9 @@ namespace GlobalCacheConfigurator
                         _log.Event(LogEventLevel.Verbose, "Restore From Backup Handler");
                         try
                         {
-                            var (item1, item2) = RestoreFromBackup(contentData);
+                            var (restored, message) = RestoreFromBackup(contentData);
                             TrySaveConfigToFile();
-                            if (item1)
+                            if (restored)
                             {
 
                                 response.SetContent(JsonConvert.SerializeObject(new JsendResponse
@@ -783,7 +783,7 @@ namespace GlobalCacheConfigurator
                                 response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                                 {
                                     Status = ApiStatus.Success,
-                                    Data = "Restore Failed : "+item2
+                                    Data = "Restore Failed : "+message
                                 }, Formatting.Indented));
                             }
                             break;
@@ -878,9 +878,9 @@ namespace GlobalCacheConfigurator
                         try
                         {
 
-                            var (item1, item2) = RestoreFromBackup(contentData, false );
+                            var (restored, message) = RestoreFromBackup(contentData, false );
                             TrySaveConfigToFile();
-                            if (item1)
+                            if (restored)
                             {
                                 response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                                 {
@@ -893,7 +893,7 @@ namespace GlobalCacheConfigurator
                                 response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                                 {
                                     Status = ApiStatus.Success,
-                                    Data = "Restore Failed : " + item2
+                                    Data = "Restore Failed : " + message
                                 }, Formatting.Indented));
                             }
                             break;
@@ -1165,8 +1165,8 @@ namespace GlobalCacheConfigurator
                     var commandId = request.match.Groups["Id"].Value;
 
                     // We are going to Get the FunctionName From the event.irFunction then get the Actual Hex Codes And Create a complete event
-                    var c = request.GetContents();
-                    var newEvent = JsonConvert.DeserializeObject<FunctionEvent>(c);
+                    var contents = request.GetContents();
+                    var newEvent = JsonConvert.DeserializeObject<FunctionEvent>(contents);
                     newEvent.Id = Guid.NewGuid().ToString();
                     response.SetStatusCode(200);
                     response.SetContentType(HttpCwsResources.ContentTypeJson);
@@ -1222,7 +1222,7 @@ namespace GlobalCacheConfigurator
 
         private void TestEvent(IHttpCwsRequest request, IHttpCwsResponse response)
         {
-            var command = request.match.Groups["Id"].Value;
+            var commandId = request.match.Groups["Id"].Value;
             var eventId = request.match.Groups["EventId"].Value;
             try
             {
@@ -1230,7 +1230,7 @@ namespace GlobalCacheConfigurator
 
                 if (request.HttpMethod == HttpCwsResources.POST)
                 {
-                    var result = AsyncHelper.RunSync(() => SendTestEvent(command, eventId));
+                    var result = AsyncHelper.RunSync(() => SendTestEvent(commandId, eventId));
                     response.SetStatusCode(200);
                     response.SetContentType(HttpCwsResources.ContentTypeJson);
                     response.SetContent(JsonConvert.SerializeObject(new JsendResponse
@@ -1263,7 +1263,7 @@ namespace GlobalCacheConfigurator
 
         private void CrudEvents(IHttpCwsRequest request, IHttpCwsResponse response)
         {
-            var command = request.match.Groups["Id"].Value;
+            var commandId = request.match.Groups["Id"].Value;
             var eventId = request.match.Groups["EventId"].Value;
             try
             {
@@ -1272,7 +1272,7 @@ namespace GlobalCacheConfigurator
                     case HttpCwsResources.GET:
                         response.SetStatusCode(200);
                         response.SetContentType(HttpCwsResources.ContentTypeJson);
-                        var commandEvents = _commands.GetEventsForCommand(command);
+                        var commandEvents = _commands.GetEventsForCommand(commandId);
                         if (commandEvents != null)
                         {
                             response.SetContent(JsonConvert.SerializeObject(new JsendResponse
@@ -1295,7 +1295,7 @@ namespace GlobalCacheConfigurator
                         
                         response.SetStatusCode(200);
                         response.SetContentType(HttpCwsResources.ContentTypeJson);
-                        if (_commands.RemoveEvent(command, eventId))
+                        if (_commands.RemoveEvent(commandId, eventId))
                         {
                             response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                             {
@@ -1327,7 +1327,7 @@ namespace GlobalCacheConfigurator
                         }
                         response.SetStatusCode(200);
                         response.SetContentType(HttpCwsResources.ContentTypeJson);
-                        var brandCommands = _commands.UpdateEvent(command, eventId , eventData);
+                        var brandCommands = _commands.UpdateEvent(commandId, eventId , eventData);
                         if (brandCommands != null)
                         {
                             response.SetContent(JsonConvert.SerializeObject(new JsendResponse
@@ -1360,7 +1360,7 @@ namespace GlobalCacheConfigurator
 
         private void CrudCodeset(IHttpCwsRequest request, IHttpCwsResponse response)
         {
-            var command = request.match.Groups["Id"].Value;
+            var commandId = request.match.Groups["Id"].Value;
             try
             {
                 switch (request.HttpMethod)
@@ -1371,7 +1371,7 @@ namespace GlobalCacheConfigurator
                         response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                         {
                             Status = ApiStatus.Ok,
-                            Data = _commands.GetEventsForCommand(command)
+                            Data = _commands.GetEventsForCommand(commandId)
                         }, Formatting.Indented));
                         break;
 
@@ -1380,7 +1380,7 @@ namespace GlobalCacheConfigurator
                         response.SetContentType(HttpCwsResources.ContentTypeJson);
 
                         var events = JsonConvert.DeserializeObject<List<FunctionEvent>>(request.GetContents());
-                        var commandToPatch = _commands.CommandList.FirstOrDefault(x => x.Id == command);
+                        var commandToPatch = _commands.CommandList.FirstOrDefault(x => x.Id == commandId);
                         if (commandToPatch == null)
                         {
                             response.SetContent(JsonConvert.SerializeObject(new JsendResponse
@@ -1445,7 +1445,7 @@ namespace GlobalCacheConfigurator
                         response.SetContentType(HttpCwsResources.ContentTypeJson);
                         var eventsdata =
                             JsonConvert.DeserializeObject<List<FunctionEvent>>(request.GetContents());
-                        var commandFind = _commands.CommandList.FirstOrDefault(x => x.Id == command);
+                        var commandFind = _commands.CommandList.FirstOrDefault(x => x.Id == commandId);
                         if (commandFind == null)
                         {
                             response.SetContent(JsonConvert.SerializeObject(new JsendResponse
@@ -1504,32 +1504,32 @@ namespace GlobalCacheConfigurator
 
         public static SystemFunction PatchData(List<FunctionEvent> updatedEvents, SystemFunction commandToPatch)
         {
-            foreach (var exsistingCommand in commandToPatch.Events)
+            foreach (var existingEvent in commandToPatch.Events)
             {
                 var patchedEvent =
-                    updatedEvents.FirstOrDefault(x => x.Id == exsistingCommand.Id);
+                    updatedEvents.FirstOrDefault(x => x.Id == existingEvent.Id);
                 if (patchedEvent != null)
                 {
                     if (patchedEvent.IrFunction != null)
                     {
-                        exsistingCommand.IrFunction = patchedEvent.IrFunction;
+                        existingEvent.IrFunction = patchedEvent.IrFunction;
                     }
 
                     if (patchedEvent.MsDelay.HasValue)
                     {
-                        exsistingCommand.MsDelay = patchedEvent.MsDelay;
+                        existingEvent.MsDelay = patchedEvent.MsDelay;
                     }
 
                     if (patchedEvent.Repeat.HasValue)
                     {
-                        exsistingCommand.Repeat = patchedEvent.Repeat;
+                        existingEvent.Repeat = patchedEvent.Repeat;
                     }
 
                     if (patchedEvent.data != null)
                     {
-                        exsistingCommand.data = patchedEvent.data;
+                        existingEvent.data = patchedEvent.data;
                     }
-                    exsistingCommand.Order = patchedEvent.Order;
+                    existingEvent.Order = patchedEvent.Order;
 
 
                    
@@ -1543,11 +1543,11 @@ namespace GlobalCacheConfigurator
             SystemFunction commandToPatch)
         {
             var ids = updatedEvents.Select(patchEvent => patchEvent.Id).ToList();
-            foreach (var commandEvents in commandToPatch.Events)
+            foreach (var commandEvent in commandToPatch.Events)
             {
                 
-                if (ids.Contains(commandEvents.Id)) continue;
-                if (updatedEvents.Any(patchEvent => patchEvent.Order == commandEvents.Order))
+                if (ids.Contains(commandEvent.Id)) continue;
+                if (updatedEvents.Any(patchEvent => patchEvent.Order == commandEvent.Order))
                 {
                     return false;
                 }
@@ -1598,12 +1598,12 @@ namespace GlobalCacheConfigurator
 
             try
             {
-                var itachDevices2 = ITachDiscovery.DiscoverSocket(_ipAddressDiscovery, 10f);
+                var discoveredDevices = ITachDiscovery.DiscoverSocket(_ipAddressDiscovery, 10f);
 
-                if (itachDevices2 != null)
+                if (discoveredDevices != null)
                 {
-                    _log.Event(LogEventLevel.Verbose,$"Discovery  returned {itachDevices2.Count} devices");
-                    itachDevices = itachDevices2.FindAll(x => x.Model == "iTachIP2IR");
+                    _log.Event(LogEventLevel.Verbose,$"Discovery  returned {discoveredDevices.Count} devices");
+                    itachDevices = discoveredDevices.FindAll(x => x.Model == "iTachIP2IR");
                     _log.Event(LogEventLevel.Verbose,$"Discovery  returned {itachDevices.Count} devices");
 
                 }
@@ -1741,12 +1741,12 @@ namespace GlobalCacheConfigurator
                     response.SetContentType(HttpCwsResources.ContentTypeJson);
                     if (ActiveDevice != null)
                     {
-                        var gci = new GlobalCacheDeviceInfoViewModel(ActiveDevice, ReplaceSpecialCharacters(_currentMake),
+                        var deviceViewModel = new GlobalCacheDeviceInfoViewModel(ActiveDevice, ReplaceSpecialCharacters(_currentMake),
                            ReplaceSpecialCharacters(_currentType), ReplaceSpecialCharacters(_currentModel));
                         response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                         {
                             Status = ApiStatus.Ok,
-                            Data = gci
+                            Data = deviceViewModel
                         }, Formatting.Indented));
                     }
                     else
@@ -1762,7 +1762,7 @@ namespace GlobalCacheConfigurator
 
                 else if (request.HttpMethod == HttpCwsResources.POST)
                 {
-                    var aci = JsonConvert.DeserializeObject<GlobalCacheDeviceInfo>(request.GetContents());
+                    var deviceInfo = JsonConvert.DeserializeObject<GlobalCacheDeviceInfo>(request.GetContents());
                     if (ActiveDevice != null)
                     {
                         if (!ActiveDevice.IsDisposed)
@@ -1773,7 +1773,7 @@ namespace GlobalCacheConfigurator
                     }
 
                     
-                    ActiveDevice = new GlobalCacheActiveDevice(aci, _iHttpClient, _log);
+                    ActiveDevice = new GlobalCacheActiveDevice(deviceInfo, _iHttpClient, _log);
                     OnConnectionStateChange(ActiveDevice.IsOnline);
                     OnDeviceEvent();
                     response.SetStatusCode(200);
@@ -1781,7 +1781,7 @@ namespace GlobalCacheConfigurator
                     response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                     {
                         Status = ApiStatus.Ok,
-                        Data = aci
+                        Data = deviceInfo
                     }, Formatting.Indented));
                 }
                 else
@@ -1805,12 +1805,12 @@ namespace GlobalCacheConfigurator
             {
                 if (request.HttpMethod == HttpCwsResources.POST)
                 {
-                    var md = JsonConvert.DeserializeObject<NewGlobalCacheDevice>(request.GetContents());
+                    var newDevice = JsonConvert.DeserializeObject<NewGlobalCacheDevice>(request.GetContents());
                     ActiveDevice?.Dispose();
                     var newDeviceinfo = new GlobalCacheDeviceInfo
                     {
-                        ConfigURL = md.ConfigURL,
-                        IpAddress = md.IpAddress,
+                        ConfigURL = newDevice.ConfigURL,
+                        IpAddress = newDevice.IpAddress,
                     };
                     ActiveDevice = new GlobalCacheActiveDevice(newDeviceinfo, _iHttpClient, _log);
                     _log.Event(LogEventLevel.Verbose, "Creating New Device ");
@@ -1826,7 +1826,7 @@ namespace GlobalCacheConfigurator
                         response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                         {
                             Status = ApiStatus.Ok,
-                            Data = md
+                            Data = newDevice
                         }, Formatting.Indented));
 
                     }
@@ -2196,12 +2196,12 @@ namespace GlobalCacheConfigurator
             _log.Event(LogEventLevel.Information, "Loading Offline Codeset for "+code+ " Functions.");
             var json_ircodes = new List<Code>();
 
-            var b = code.Replace(":", "").Replace(" ", "");
-            _log.Event(LogEventLevel.Information, "Loading Offline Codeset for " + b + ".json Functions.");
+            var codeSetName = code.Replace(":", "").Replace(" ", "");
+            _log.Event(LogEventLevel.Information, "Loading Offline Codeset for " + codeSetName + ".json Functions.");
 
             try
             {
-                json_ircodes =  EmbeddedResources.ConvertJson<List<Code>>(Assembly.GetExecutingAssembly(),  "GlobalCacheConfigurator.Commands." + b + ".json");
+                json_ircodes =  EmbeddedResources.ConvertJson<List<Code>>(Assembly.GetExecutingAssembly(),  "GlobalCacheConfigurator.Commands." + codeSetName + ".json");
             }
             catch (Exception e)
             {
@@ -2223,7 +2223,7 @@ namespace GlobalCacheConfigurator
         {
             if (code != null)
             {
-                var d = new IrData
+                var irData = new IrData
                 {
                     Code1 = code.Code1,
                     Code2 = code.Code2,
@@ -2233,8 +2233,8 @@ namespace GlobalCacheConfigurator
                 {
                     Id = Guid.NewGuid().ToString(),
                     IrFunction = code.Function,
-                    data = d,
-                    Repeat = GetRepeatFromIrData(d)
+                    data = irData,
+                    Repeat = GetRepeatFromIrData(irData)
                 });
             }
         }
@@ -2401,11 +2401,11 @@ namespace GlobalCacheConfigurator
             return resultList;
 
         }
-        private async Task AddCodeIfExsists(string code, IList<IrFunction> functions, string functionFunctionName, List<Code> result, string authKey)
+        private async Task AddCodeIfExsists(string code, IList<IrFunction> functions, string functionName, List<Code> result, string authKey)
         {
-            if (functions.Any(x => x.FunctionName == functionFunctionName))
+            if (functions.Any(x => x.FunctionName == functionName))
             {
-                var post_ircode = await _cacheCloud.GetCodeOfFunction(code, functionFunctionName, "direct", "", _sandbox, authKey);
+                var post_ircode = await _cacheCloud.GetCodeOfFunction(code, functionName, "direct", "", _sandbox, authKey);
                 result.Add(post_ircode.Item2);
 
             }
@@ -2577,8 +2577,8 @@ namespace GlobalCacheConfigurator
         {
             try
             {
-                var selectreadout = _commands.CommandList.FirstOrDefault(x => x.Name == selectName);
-                selectreadout?.Run(ActiveDevice);
+                var command = _commands.CommandList.FirstOrDefault(x => x.Name == selectName);
+                command?.Run(ActiveDevice);
             }
             catch (Exception e)
             {
@@ -2604,8 +2604,8 @@ namespace GlobalCacheConfigurator
                         var numberCommand = _commands.CommandList.FirstOrDefault(t => t.Name == "SetChannel: " + number);
                         numberCommand?.Run(ActiveDevice);
 
-                        var thread = _commands.CommandList.FirstOrDefault(x => x.Name == "SetChannel: Between");
-                        if (thread != null && thread.Events != null) thread.Run(ActiveDevice);
+                        var between = _commands.CommandList.FirstOrDefault(x => x.Name == "SetChannel: Between");
+                        if (between != null && between.Events != null) between.Run(ActiveDevice);
                     }
 
                     var after = _commands.CommandList.FirstOrDefault(x => x.Name == "SetChannel: After");
