@@ -115,15 +115,15 @@ namespace GlobalCacheConfigurator
 			// Cancel the old sequence before resetting the new one, so that when the same events
 			// are sent again the reset below re-enables them.
 			if (activeCommand != null)
-				foreach (var events in activeCommand)
-					events.IsCancelled = true;
+				foreach (var previousEvent in activeCommand)
+					previousEvent.IsCancelled = true;
 			// Materialised once so the flags set here are on the same objects that get sent.
-			var fe = runEvents as FunctionEvent[] ?? runEvents.ToArray();
+			var events = runEvents as FunctionEvent[] ?? runEvents.ToArray();
 
-			activeCommand = fe;
-			foreach (var functionEvent in fe) functionEvent.IsCancelled = false;
+			activeCommand = events;
+			foreach (var functionEvent in events) functionEvent.IsCancelled = false;
 
-			return await SendCommandsAsync(fe);
+			return await SendCommandsAsync(events);
 		}
 
 		public async Task<List<IrCommandResponseViewModel>> SendCommandsAsync(IEnumerable<FunctionEvent> runEvents)
@@ -159,16 +159,16 @@ namespace GlobalCacheConfigurator
 				data = functionEvent.data.PrepareforSend(Port, functionEvent.Repeat.Value);
 			}
 
-			byte[] param;
+			byte[] reply;
 			if (iTach.IsConnectionActive)
 			{
-				param = await iTach.SendRaw(data);
-				if (param == null)
+				reply = await iTach.SendRaw(data);
+				if (reply == null)
 				{
 					_log.Event(LogEventLevel.Error, "Send Attempt Failed Reconnecting ");
 					await iTach.Connect(DeviceInfo.IpAddress, 4998);
 					_log.Event(LogEventLevel.Error, "Connected .. resending ");
-					param = await iTach.SendRaw(data);
+					reply = await iTach.SendRaw(data);
 				}
 			}
 			else
@@ -176,10 +176,10 @@ namespace GlobalCacheConfigurator
 				_log.Event(LogEventLevel.Error, "Reconnecting ");
 				await iTach.Connect(DeviceInfo.IpAddress, 4998);
 				_log.Event(LogEventLevel.Error, "Connected ");
-				param = await iTach.SendRaw(data);
+				reply = await iTach.SendRaw(data);
 			}
 
-			return new IrCommandResponseViewModel(functionEvent, param != null);
+			return new IrCommandResponseViewModel(functionEvent, reply != null);
 		}
 
 		/// <summary>

@@ -81,9 +81,9 @@ namespace GlobalCacheConfigurator.Models
 		/// <summary>
 		/// Removal raises no change event and leaves the other commands' Order values as they are.
 		/// </summary>
-		public void RemoveCommand(SystemFunction newCommand)
+		public void RemoveCommand(SystemFunction command)
 		{
-			CommandList.Remove(newCommand);
+			CommandList.Remove(command);
 		}
 
 		public FunctionEvent AddEvent(SystemFunction actioncommand, FunctionEvent newevent)
@@ -178,16 +178,16 @@ namespace GlobalCacheConfigurator.Models
 		/// <summary>
 		/// Returns null for an unknown command id.
 		/// </summary>
-		public IEnumerable GetEventsForCommand(string command)
+		public IEnumerable GetEventsForCommand(string commandId)
 		{
-			var selectedActionCommand = CommandList.FirstOrDefault(x => x.Id == command);
+			var selectedActionCommand = CommandList.FirstOrDefault(x => x.Id == commandId);
 			return selectedActionCommand?.GetEvents();
 		}
 
 
-		public FunctionEvent GetEventForCommand(string command, string eventId)
+		public FunctionEvent GetEventForCommand(string commandId, string eventId)
 		{
-			var selectedActionCommand = CommandList.FirstOrDefault(x => x.Id == command);
+			var selectedActionCommand = CommandList.FirstOrDefault(x => x.Id == commandId);
 			if (selectedActionCommand != null)
 			{
 				var response = selectedActionCommand.GetEvent(eventId);

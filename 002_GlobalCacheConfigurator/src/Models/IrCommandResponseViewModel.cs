@@ -10,9 +10,9 @@ namespace GlobalCacheConfigurator.Models
 		/// </summary>
 		public IrCommandResponseViewModel() { }
 
-		public IrCommandResponseViewModel(FunctionEvent functionEvent, bool b)
+		public IrCommandResponseViewModel(FunctionEvent functionEvent, bool success)
         {
-            _success = b;
+            _success = success;
             FunctionEvent = functionEvent;
         }
 

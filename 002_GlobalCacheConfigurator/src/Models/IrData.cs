@@ -72,14 +72,14 @@ namespace GlobalCacheConfigurator.Models
 			   //sendir,1:1,335,40270,1,69,325,7,4,1256    
 			string BasePattern = @"^sendir,(.*?):(.*?),(\d+),(\d+),(\d+),(\d+),(.*?)$";
 
-			var matchs = Regex.Match(Code1, BasePattern);
-			if (matchs.Success)
+			var match = Regex.Match(Code1, BasePattern);
+			if (match.Success)
 			{
-				var connector = matchs.Groups[1].Value;
-				var count = matchs.Groups[3].Value;
-				var freq = matchs.Groups[4].Value;
-				var offset = matchs.Groups[6].Value;
-				var rest = matchs.Groups[7].Value;
+				var connector = match.Groups[1].Value;
+				var count = match.Groups[3].Value;
+				var freq = match.Groups[4].Value;
+				var offset = match.Groups[6].Value;
+				var rest = match.Groups[7].Value;
 
 				return $"sendir,{connector}:{port},{count},{freq},{repeat},{offset},{rest}";
 			}

@@ -59,13 +59,13 @@ namespace GlobalCacheConfigurator.Models
 
 		public bool RemoveEvent(string eventId)
 		{
-			var lastEvent = Events.FirstOrDefault(x => x.Id == eventId);
-			if (lastEvent != null)
+			var removedEvent = Events.FirstOrDefault(x => x.Id == eventId);
+			if (removedEvent != null)
 			{
 				// Later events shift down by one so orders stay contiguous, e.g. removing 2 from
 				// 1,2,3 leaves 1,2.
-				var deletedOrder = lastEvent.Order;
-				Events.Remove(lastEvent);
+				var deletedOrder = removedEvent.Order;
+				Events.Remove(removedEvent);
 				foreach (var evt in Events)
 					if (evt.Order > deletedOrder)
 						evt.SetOrder(evt.Order - 1);
@@ -114,9 +114,9 @@ namespace GlobalCacheConfigurator.Models
 				return true;
 			if (string.IsNullOrEmpty(Alias))
 				return false;
-			var alias =Alias.Split(',');
-			foreach ( var i in alias)
-				if (string.Equals(i, commandName, StringComparison.InvariantCultureIgnoreCase))
+			var aliases =Alias.Split(',');
+			foreach ( var entry in aliases)
+				if (string.Equals(entry, commandName, StringComparison.InvariantCultureIgnoreCase))
 					return true;
 			return false;
 		}
