@@ -211,8 +211,7 @@ namespace GlobalCacheConfigurator
                 {
                     using (var reader = new StreamReader(stream))
                     {
-                        var commands = JsonConvert.DeserializeObject<List<GcConfiguratorCommands>>(reader.ReadToEnd());
-                        return commands;
+                        return JsonConvert.DeserializeObject<List<GcConfiguratorCommands>>(reader.ReadToEnd());
                     }
                 }
                 else
@@ -925,8 +924,7 @@ namespace GlobalCacheConfigurator
 
         private (bool,string) RestoreFromBackup(ConfiguratorViewModel contentData, bool updateDevice=true)
         {
-            var u = updateDevice ? "Yes" : "No";
-            _log.Event(LogEventLevel.Verbose, "Restoring From Backup Updating Device ? "+u);
+            _log.Event(LogEventLevel.Verbose, "Restoring From Backup Updating Device ? " + (updateDevice ? "Yes" : "No"));
           
            
             try
@@ -2104,7 +2102,6 @@ namespace GlobalCacheConfigurator
                 else
                 {
                     response.SetStatusCode(200);
-                    response.SetStatusCode(200);
                     response.SetContentType(HttpCwsResources.ContentTypeJson);
                     _log.Event(LogEventLevel.Information, "IrDB Is not Responding Type!");
                     response.SetContent(JsonConvert.SerializeObject(new JsendResponse
@@ -2501,17 +2498,16 @@ namespace GlobalCacheConfigurator
             if (request.HttpMethod == HttpCwsResources.POST)
             {
                 var postdata = request.GetContents();
-                var uploadData = JsonConvert.DeserializeObject<CodeSetViewModel>(postdata);
-                _uploadedBrand = uploadData;
+                _uploadedBrand = JsonConvert.DeserializeObject<CodeSetViewModel>(postdata);
                 _commands.clearEvents();
                 _log.Event(LogEventLevel.Verbose,"Cleared Command List of events.");
                 response.SetStatusCode(200);
                 response.SetContentType(HttpCwsResources.ContentTypeJson);
-                response.SetContent(JsonConvert.SerializeObject((new JsendResponse
+                response.SetContent(JsonConvert.SerializeObject(new JsendResponse
                 {
                     Status = ApiStatus.Ok,
                     Data = _uploadedBrand
-                }), Formatting.Indented));
+                }, Formatting.Indented));
             }
             else
             {
