@@ -85,8 +85,7 @@ namespace Sellevan.GlobalCache.AuthApiClient
             var response = await _httpClient.SendAsync(request);
             var content = await response.Content.ReadAsStringAsync();
 
-            var apiResponse = JsonConvert.DeserializeObject<ApiConnectionDetailResponse>(content);
-            return apiResponse;
+            return JsonConvert.DeserializeObject<ApiConnectionDetailResponse>(content);
         }
     }
 

@@ -52,9 +52,7 @@ namespace Sellevan.GlobalCache.RestApi
 
             var stringContent = await response.Content.ReadAsStringAsync();
 
-            var result = JsonConvert.DeserializeObject<Host>(stringContent);
-
-            return result;
+            return JsonConvert.DeserializeObject<Host>(stringContent);
         }
 
         /// <summary>
@@ -74,9 +72,7 @@ namespace Sellevan.GlobalCache.RestApi
 
             var stringContent = await response.Content.ReadAsStringAsync();
 
-            var result = JsonConvert.DeserializeObject<Id>(stringContent);
-
-            return result;
+            return JsonConvert.DeserializeObject<Id>(stringContent);
         }
 
         public async Task<IdUnit> GetIdUnit()
@@ -92,9 +88,7 @@ namespace Sellevan.GlobalCache.RestApi
 
             var stringContent = await response.Content.ReadAsStringAsync();
 
-            var result = JsonConvert.DeserializeObject<IdUnit>(stringContent);
-
-            return result;
+            return JsonConvert.DeserializeObject<IdUnit>(stringContent);
         }
 
         public async Task<LedResource> GetLeds()
@@ -110,9 +104,7 @@ namespace Sellevan.GlobalCache.RestApi
 
             var stringContent = await response.Content.ReadAsStringAsync();
 
-            var result = JsonConvert.DeserializeObject<LedResource>(stringContent);
-
-            return result;
+            return JsonConvert.DeserializeObject<LedResource>(stringContent);
         }
         
         /// <summary>
@@ -131,9 +123,7 @@ namespace Sellevan.GlobalCache.RestApi
 
             var stringContent = await response.Content.ReadAsStringAsync();
 
-            var result = JsonConvert.DeserializeObject<Led>(stringContent);
-
-            return result;
+            return JsonConvert.DeserializeObject<Led>(stringContent);
         }
 
         /// <summary>
@@ -156,9 +146,7 @@ namespace Sellevan.GlobalCache.RestApi
 
             var stringContent = await response.Content.ReadAsStringAsync();
 
-            var result = JsonConvert.DeserializeObject<Led>(stringContent);
-
-            return result;
+            return JsonConvert.DeserializeObject<Led>(stringContent);
         }
 
         public async Task<Config> GetConfig()
@@ -174,9 +162,7 @@ namespace Sellevan.GlobalCache.RestApi
 
             var stringContent = await response.Content.ReadAsStringAsync();
 
-            var result = JsonConvert.DeserializeObject<Config>(stringContent);
-
-            return result;
+            return JsonConvert.DeserializeObject<Config>(stringContent);
         }
 
         /// <summary>
@@ -197,9 +183,7 @@ namespace Sellevan.GlobalCache.RestApi
 
             var stringContent = await response.Content.ReadAsStringAsync();
 
-            var result = JsonConvert.DeserializeObject<Config>(stringContent);
-
-            return result;
+            return JsonConvert.DeserializeObject<Config>(stringContent);
         }
 
         public async Task<Network> GetNetwork()
@@ -215,9 +199,7 @@ namespace Sellevan.GlobalCache.RestApi
 
             var stringContent = await response.Content.ReadAsStringAsync();
 
-            var result = JsonConvert.DeserializeObject<Network>(stringContent);
-
-            return result;
+            return JsonConvert.DeserializeObject<Network>(stringContent);
         }
 
         /// <summary>

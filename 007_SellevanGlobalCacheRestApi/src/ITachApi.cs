@@ -12,13 +12,6 @@ using System.Text.RegularExpressions;
 
 namespace Sellevan.GlobalCache.RestApi
 {
-    using System;
-    using System.Collections.Generic;
-    using System.Linq;
-    using System.Net;
-    using System.Net.Sockets;
-    using System.Text;
-
     /// <summary>
     /// Finds units by collecting their multicast announcements during a fixed time window.
     /// </summary>
@@ -229,7 +222,7 @@ namespace Sellevan.GlobalCache.RestApi
                 return null;
             }
 
-            var b = System.Text.Encoding.ASCII.GetBytes($"{payload}" + Convert.ToChar(13));
+            var b = System.Text.Encoding.ASCII.GetBytes(payload + Convert.ToChar(13));
 
             await _tcpClient.SendAsync(b, default(CancellationToken));
 

@@ -103,7 +103,7 @@ namespace Sellevan.SonosChime.Hardware
             var body = await CallAsync<HouseholdsBody>(HttpMethod.Get, "/households", null).ConfigureAwait(false);
 
             // A missing list reads as no households.
-            return (IList<SonosHousehold>)body.Households ?? new List<SonosHousehold>();
+            return body.Households ?? new List<SonosHousehold>();
         }
 
         public async Task<IList<SonosPlayer>> GetPlayersAsync(string householdId)

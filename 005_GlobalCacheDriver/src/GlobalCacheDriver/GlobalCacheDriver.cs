@@ -20,7 +20,7 @@ namespace GlobalCacheDriver
     public class GlobalCacheDriver : ABasicAVReceiver, ICloudConnected, ISerial, IDisposable, INavigation, IDeviceCapability
     {
         public string ProductId = XorStringDecoder.DecodeBase64Xor("iyOx6P8PhpyALLrp9gyImIQosOrhEg==");
-        private GlobalCacheProtocolAvr historyLog_r = new GlobalCacheProtocolAvr();
+        private GlobalCacheProtocolAvr _avrProtocol = new GlobalCacheProtocolAvr();
 
         private ILog historyLog;
         public string _instanceId;
@@ -94,7 +94,7 @@ namespace GlobalCacheDriver
 
             historyLog.Event(LogEventLevel.Debug, "Creating Avr Protocol instance");
             // Initialise the Avr
-            historyLog_r.InitGlobalCacheConfigurator(this, historyLog);
+            _avrProtocol.InitGlobalCacheConfigurator(this, historyLog);
 
             historyLog.Event(LogEventLevel.Debug, "Registered User Attributes");
             #endregion
@@ -147,8 +147,8 @@ namespace GlobalCacheDriver
         private  double GetProcessorUsageTotalPercent()
         {
             Process currentProcess = Process.GetCurrentProcess();
-            DateTime upTime = currentProcess.StartTime.ToUniversalTime();
-            TimeSpan uptime = global::System.DateTime.UtcNow - upTime;
+            DateTime startTime = currentProcess.StartTime.ToUniversalTime();
+            TimeSpan uptime = global::System.DateTime.UtcNow - startTime;
             double cpuUsageTotalPercent =
                 (currentProcess.TotalProcessorTime.TotalMilliseconds / uptime.TotalMilliseconds) * 100 /
                 Environment.ProcessorCount; // running average of cpu usage over process up time
