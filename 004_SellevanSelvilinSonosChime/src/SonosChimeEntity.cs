@@ -285,7 +285,7 @@ namespace Sellevan.Selvilin.SonosChime
 
         [EntityCommand(Id = "TriggerChime")]
         [EntityCommandMetadata(Programmable = true)]
-        public void TriggerChime([EntityParameter(RangeMinimum = 1, RangeMaximum = 10)] long chimeNumber)
+        public void TriggerChime([EntityParameter(RangeMinimum = 1, RangeMaximum = PresetCount)] long chimeNumber)
         {
             // The range metadata limits the number to 1-10, and the cast cannot overflow within
             // that range. A number with no matching preset is reported as not configured.
@@ -294,7 +294,7 @@ namespace Sellevan.Selvilin.SonosChime
 
         [EntityCommand(Id = "StopChime")]
         [EntityCommandMetadata(Programmable = true)]
-        public void StopChime([EntityParameter(RangeMinimum = 1, RangeMaximum = 10)] long chimeNumber)
+        public void StopChime([EntityParameter(RangeMinimum = 1, RangeMaximum = PresetCount)] long chimeNumber)
         {
             var result = _player.Stop((int)chimeNumber);
             Log("StopChime " + chimeNumber + ": " + (result.Success ? "stopped" : result.Message));
@@ -640,7 +640,7 @@ namespace Sellevan.Selvilin.SonosChime
                 // The fallback still reports success, so the caller sees a stored list but no
                 // error. The failure only shows in the log.
                 return CustomAudioResult<IList<CustomAudio>>.Ok(
-                    (IList<CustomAudio>)_settings.CustomAudio.ToList());
+                    _settings.CustomAudio.ToList());
             }
 
             // On success, the server's list replaces the stored one in full.
@@ -648,7 +648,7 @@ namespace Sellevan.Selvilin.SonosChime
             _store.Save(_settings);
 
             return CustomAudioResult<IList<CustomAudio>>.Ok(
-                (IList<CustomAudio>) _settings.CustomAudio.ToList());
+                _settings.CustomAudio.ToList());
         }
 
         public Task<CustomAudioResult<UploadTicket>> CreateUploadTicketAsync(int slot, long sizeBytes)
@@ -675,7 +675,7 @@ namespace Sellevan.Selvilin.SonosChime
         {
             // A generated chime is deleted by its phrase, not by its "say:" id
             var phrase = ChimeSource.KindOf(id) == ChimeSourceKind.Speech
-                ? id.Substring("say:".Length)
+                ? id.Substring(ChimeSource.SpeechPrefix.Length)
                 : null;
 
             // Chimes that are not spoken pass a null phrase, so only the slot identifies them.
@@ -692,7 +692,7 @@ namespace Sellevan.Selvilin.SonosChime
             _store.Save(_settings);
 
             return CustomAudioResult<IList<CustomAudio>>.Ok(
-                (IList<CustomAudio>) _settings.CustomAudio.ToList());
+                _settings.CustomAudio.ToList());
         }
 
         public Task<CustomAudioResult<IList<ChimeVoice>>> GetVoicesAsync()

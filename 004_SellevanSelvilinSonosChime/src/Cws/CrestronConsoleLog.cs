@@ -37,7 +37,7 @@ namespace Sellevan.Selvilin.SonosChime.Cws
         /// </summary>
         public bool IsEnabledForLevel(LogEventLevel level)
         {
-            return (int)level >= (int)LogEventLevel.Info;
+            return level >= LogEventLevel.Info;
         }
 
         public object GetUnderlyingLogger()
@@ -59,7 +59,7 @@ namespace Sellevan.Selvilin.SonosChime.Cws
 
         public void Event(LogEventLevel level, string message)
         {
-            if ((int)level >= (int)LogEventLevel.Info)
+            if (level >= LogEventLevel.Info)
             {
                 CrestronConsole.PrintLine("[SonosChime] " + message);
             }

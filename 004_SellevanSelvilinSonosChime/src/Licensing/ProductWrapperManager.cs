@@ -137,7 +137,7 @@ namespace Sellevan.Selvilin.SonosChime.Licensing
                 // mid-deploy stops the deploy before it uses the CWS controller.
                 lock (_teardownLock)
                 {
-                    if (_disposed) { CrestronConsole.PrintLine("[SonosChime] Product wrapper deploy aborted â€” disposed (hot-swap)."); return; }
+                    if (_disposed) { CrestronConsole.PrintLine("[SonosChime] Product wrapper deploy aborted — disposed (hot-swap)."); return; }
                     if (_cwsController == null) { CrestronConsole.PrintLine("[SonosChime] Product wrapper deploy aborted — no CWS controller."); return; }
 
                     CrestronConsole.PrintLine("[SonosChime] Using CWS at " + _cwsController.BaseUrlIp);
